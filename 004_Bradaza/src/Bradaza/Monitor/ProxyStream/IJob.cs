@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace Bradaza.Monitor.ProxyStream
+{
+    /// <summary>
+    /// A background job. JobSection identifies its section.
+    /// </summary>
+    public interface IJob
+    {
+        Task RunJob();
+        JobSection JobSection { get; }
+    }
+}
