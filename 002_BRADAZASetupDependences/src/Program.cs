@@ -275,7 +275,7 @@ namespace BRADAZA.SetupDependences
                 GlobalUtilities.TraceLog_Install($"[Installer] Regist auto startup");
                 using (TaskService ts = new TaskService())
                 {
-                    var taskFound = ts.FindTask(ScheduleStartupAdminTask, hidden: true);
+                    var taskFound = ts.FindTask(ScheduleStartupAdminTask, searchAllFolders: true);
                     // An existing startup task is kept as it is, so a reinstall does not refresh
                     // its action path.
                     if (taskFound == null)
@@ -322,7 +322,7 @@ namespace BRADAZA.SetupDependences
                 
                 using (TaskService ts = new TaskService())
                 {
-                    var taskFound = ts.FindTask(taskName, hidden: true);
+                    var taskFound = ts.FindTask(taskName, searchAllFolders: true);
                     // The upgrade task is always deleted and registered again, so a reinstall
                     // refreshes its action path and settings.
                     if (taskFound != null)
@@ -449,14 +449,14 @@ namespace BRADAZA.SetupDependences
             {
                 using (TaskService ts = new TaskService())
                 {
-                    var taskFound = ts.FindTask(ScheduleStartupAdminTask, hidden: true);
+                    var taskFound = ts.FindTask(ScheduleStartupAdminTask, searchAllFolders: true);
                     if (taskFound != null)
                     {
                         // Delete task
                         ts.RootFolder.DeleteTask(ScheduleStartupAdminTask, exceptionOnNotExists: true);
                     }
 
-                    taskFound = ts.FindTask(AutoUpdateSchedultTask, hidden: true);
+                    taskFound = ts.FindTask(AutoUpdateSchedultTask, searchAllFolders: true);
                     if (taskFound != null)
                     {
                         // Delete task
@@ -471,7 +471,7 @@ namespace BRADAZA.SetupDependences
             {
                 using (TaskService ts = new TaskService())
                 {
-                    var taskFound = ts.FindTask(UpdateCleanTask, hidden: true);
+                    var taskFound = ts.FindTask(UpdateCleanTask, searchAllFolders: true);
                     if (taskFound != null)
                     {
                         // Delete task

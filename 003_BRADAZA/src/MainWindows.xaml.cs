@@ -46,6 +46,10 @@ namespace BRADAZA
             _oauthHandler = App.AppHost.Services.GetService<IOAuthentHandler>();
             TrayPopup.PreviewTrayPopupOpen += TrayPopup_PreviewTrayPopupOpen;
             this.SourceInitialized += Window1_SourceInitialized;
+            // Each time the window becomes visible, OnWindowOpen listeners (the home page) re-check
+            // the token and licence. Queued, not run inside Show: the token-invalid handler shows
+            // this window while it holds its lock, and the re-check can raise that event again.
+            this.IsVisibleChanged += (sender, e) => { if (IsVisible) Dispatcher.BeginInvoke(new Action(RaiseWindowOpenEvent)); };
             // Subscribes only when the first data context is set, that is, when the old value is
             // null. Later data context changes add no handler, so only the first view model's
             // event is heard.

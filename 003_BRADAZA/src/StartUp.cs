@@ -19,7 +19,6 @@ using BRADAZA.Monitor.Common;
 using NLog;
 using System.Security.Policy;
 using System.Threading;
-using BRADAZA.Consts.Enums;
 using System.Windows;
 using System.Text.RegularExpressions;
 

@@ -11,5 +11,9 @@ namespace BRADAZA.Core.Consts
         LimitDevices = 4,
         NoNetwork = 5,
         ErrorDNS = 6,
+        LicenseExpired = 7,
+        LicenseDenind = 8,
+        ServerMaintaining = 9,
+        SystemMaintaining = 10,
     }
 }

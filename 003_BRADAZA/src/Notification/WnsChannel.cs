@@ -5,13 +5,8 @@
  * that refreshes the bypass list through the BradazaProxy service from the host, and
  * IsChannelUriExpired lets callers decide when to register again.
  */
-using BRADAZA.Core.Converter;
 using BRADAZA.Core.Dtos.Authent;
 using BRADAZA.Core.Helpers;
-using BRADAZA.Core.Models;
-using BRADAZA.Core.Models.Authent;
-using BRADAZA.Core.Models.Sync;
-using BRADAZA.Core.Services.Disk;
 using BRADAZA.Monitor.Proxy;
 using Bradaza;
 using Microsoft.Extensions.DependencyInjection;

@@ -432,7 +432,7 @@ namespace BRADAZA.UserControls
                         var tokenState = await _oauthentHandler.CheckOAuthToken(UserSessionInfo.Mode, true, false);
                         // A DNS error stops the proxy first. The maintenance check below then
                         // stops this timer too.
-                        if (tokenState == TokenStatusEnum.DnsError)
+                        if (tokenState == TokenStatusEnum.ErrorDNS)
                         {
                             logger.Info("[Trace] 496 Stop Bradaza service due Error DNS");
                             _bradazaProxy.Stop();
@@ -441,7 +441,7 @@ namespace BRADAZA.UserControls
                         {
                             TokenStatusEnum.ServerMaintaining,
                             TokenStatusEnum.SystemMaintaining,
-                            TokenStatusEnum.DnsError,
+                            TokenStatusEnum.ErrorDNS,
                         };
                         // Maintenance and DNS states stop this timer. Only a later
                         // ActiveServiceByLicenseAsync call creates a new one.
@@ -465,6 +465,7 @@ namespace BRADAZA.UserControls
                     }
                 };
                 authTokenCheck.Start();
+                _appJobs.Add(authTokenCheck);
             }
             catch (Exception e)
             {

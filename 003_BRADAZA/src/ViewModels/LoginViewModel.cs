@@ -11,7 +11,6 @@ using BRADAZA.ViewModels;
 using Bradaza;
 using BRADAZA.Core.Consts;
 using BRADAZA.Core.Dtos;
-using BRADAZA.Core.Middlewares.AuthenMiddleware;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using System.Threading;

@@ -99,7 +99,7 @@ namespace BRADAZA.ViewModels
                 CurrentPageViewModel = new WelcomeViewModel();
             }
             var authentHandler = App.AppHost.Services.GetRequiredService<IOAuthentHandler>();
-            var status = TokenStatusEnum.Invalid;
+            var status = TokenStatusEnum.InValid;
 
             var loginInfo = ConfigHelper.GetStoreLoginInfo();
 
@@ -120,7 +120,7 @@ namespace BRADAZA.ViewModels
                 // CheckOAuthToken, which then checks these values.
                 BindAuthentResultToGlobalVariable(loginInfo, authentHandler);
                 logger.Info("[Trace][CheckOAuthToken] 116");
-                status = await authentHandler.CheckOAuthToken(loginInfo.Mode, isRenewToken: false, isCognitoCheck: false);
+                status = await authentHandler.CheckOAuthToken(loginInfo.Mode, triggerEvent: false, forceRefreshToken: false);
             }
 
             IPageViewModel pageViewModel;
@@ -128,7 +128,7 @@ namespace BRADAZA.ViewModels
             // A missing saved sign-in or an invalid token both lead to login, and the session
             // globals and tokens are reset to an empty store so nothing from the old sign-in
             // remains.
-            if (loginInfo == null || status == TokenStatusEnum.Invalid)
+            if (loginInfo == null || status == TokenStatusEnum.InValid)
             {
                 BindAuthentResultToGlobalVariable(new LoginTokenStore(), authentHandler);
 
@@ -136,7 +136,7 @@ namespace BRADAZA.ViewModels
                 _pageViewModels["login"] = loginViewModel;
                 pageViewModel = loginViewModel;
             }
-            else if (status == TokenStatusEnum.LimitDevice)
+            else if (status == TokenStatusEnum.LimitDevices)
             {
                 logger.Info($"[Trace] 147 tokenStatus: {status}");
                 // The device-limit page also starts with a cleared session, like login.
@@ -309,6 +309,16 @@ namespace BRADAZA.ViewModels
                     }
                 }
             };
+        }
+
+        /// <summary>
+        /// Called after sign-out (the auth handler's Logout has cleared the tokens and session
+        /// globals): stops capture and shows the login page.
+        /// </summary>
+        public void ResetContext()
+        {
+            StopServices();
+            OnViewChange(this, new EventArgs<PageEventArgsData>(new PageEventArgsData() { PageId = "login" }));
         }
 
         /// <summary>

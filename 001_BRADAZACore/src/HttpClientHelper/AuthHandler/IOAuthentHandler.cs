@@ -25,5 +25,10 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
         void TriggerInvalidTokenEvent();
 
         string GetAccessTokenValue();
+
+        /// <summary>
+        /// Forgets the tokens and the session fields of the signed-in user.
+        /// </summary>
+        Task Logout();
     }
 }

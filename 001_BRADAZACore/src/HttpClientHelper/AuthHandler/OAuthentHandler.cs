@@ -327,5 +327,21 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
 
             return result;
         }
+
+        /// <summary>
+        /// The stored login is removed by the caller; this clears what is held in memory.
+        /// </summary>
+        public Task Logout()
+        {
+            AccessToken = string.Empty;
+            RefreshToken = string.Empty;
+            UserSessionInfo.Email = null;
+            UserSessionInfo.Username = null;
+            UserSessionInfo.UserUId = null;
+            UserSessionInfo.Mode = null;
+            UserSessionInfo.Node_UUID = null;
+            UserSessionInfo.LicenseStatus = null;
+            return Task.CompletedTask;
+        }
     }
 }

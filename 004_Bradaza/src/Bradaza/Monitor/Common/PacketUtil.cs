@@ -7,7 +7,7 @@
  */
 namespace Bradaza.Monitor.Common;
 
-using BRADAZA.Monitor.WinAPI;
+using Bradaza.Monitor.WinAPI;
 
 using PacketDotNet;
 
@@ -108,13 +108,13 @@ internal static class PacketUtil
 		return new IPv6Packet(sourceAddress, destinationAddress);
 	}
 
-	internal static TcpPacket ExtractTcp(IPPacket ipPacket)
+	internal static TcpPacket ExtractTcp(this IPPacket ipPacket)
 	{
 		// Throws InvalidDataException naming the actual protocol when no TCP layer is present.
 		return ipPacket.Extract<TcpPacket>() ?? throw new InvalidDataException($"Invalid TCP packet. It is: {ipPacket.Protocol}");
 	}
 
-	internal static UdpPacket ExtractUdp(IPPacket ipPacket)
+	internal static UdpPacket ExtractUdp(this IPPacket ipPacket)
 	{
 		return ipPacket.Extract<UdpPacket>() ?? throw new InvalidDataException($"Invalid UDP packet. It is: {ipPacket.Protocol}");
 	}
@@ -206,7 +206,7 @@ internal static class PacketUtil
 	/// <param name="addressFamily">IP类型，v4 or v6</param>
 	/// <param name="localPort">本地端口</param>
 	/// <returns>进程Id</returns>
-	internal static unsafe int GetProcessIdByPort(AddressFamily addressFamily, int localPort)
+	internal static unsafe int GetProcessIdByPort(this AddressFamily addressFamily, int localPort)
 	{
 		IntPtr tableBuffer = IntPtr.Zero;
 		int pdwSize = 0;

@@ -64,8 +64,8 @@ namespace BRADAZA.Monitor.Common
                 return -5;
             }
 
-            // skips version (2), random (32)
-            res += 2 + 32;
+            // skips handshake type (1), length (3), version (2), random (32)
+            res += 4 + 2 + 32;
             if (res + 1 > data_len)
             {
                 return -5;
@@ -73,9 +73,6 @@ namespace BRADAZA.Monitor.Common
 
             // Skips session ID
             len = (int)data[res];
-            // Byte 5 is the handshake type and 6 to 8 its length, so offset 5 + 2 + 32 lands
-            // inside the random field, not on the session ID length. The bytes read here are not
-            // the intended fields.
             res += 1 + len;
             if (res + 2 > data_len)
             {

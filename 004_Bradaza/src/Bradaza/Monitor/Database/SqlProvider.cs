@@ -126,7 +126,7 @@ namespace BRADAZA.Monitor.Database
         /// Adds one allow/block verdict. With isClearOldData the whole WhiteList is emptied first
         /// on the same connection, leaving only this row.
         /// </summary>
-        public static void InsertWhiteList(BaItemCache data, bool isClearOldData)
+        public static bool InsertWhiteList(BaItemCache data, bool isClearOldData)
         {
             try
             {
@@ -158,11 +158,23 @@ namespace BRADAZA.Monitor.Database
                     }
                 }
 
+                return true;
             }
             catch (Exception ex)
             {
                 logger.Error(ex, "[SQL Lite] Save white list failed");
             }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Stores a realtime allow verdict for a domain until expiredAt, in seconds since 1970 like
+        /// the timestamp DeleteBlockByPassList compares with.
+        /// </summary>
+        public static bool InsertWhiteList(string domain, DateTime expiredAt)
+        {
+            return InsertWhiteList(new BaItemCache(domain, new DateTimeOffset(expiredAt).ToUnixTimeSeconds(), (int)BradazaCode.ACL_PERMIT), false);
         }
 
         /// <summary>
@@ -403,9 +415,9 @@ namespace BRADAZA.Monitor.Database
         /// Loads the persisted block responses keyed by domain. Empty keys are skipped, and on
         /// duplicate keys the first row read wins.
         /// </summary>
-        public static ConcurrentDictionary<string, ZstpResponseDto> GetBlockCache()
+        public static ConcurrentDictionary<string, (ushort, string)> GetBlockCache()
         {
-            ConcurrentDictionary<string, ZstpResponseDto> outVal = new ConcurrentDictionary<string, ZstpResponseDto>();
+            ConcurrentDictionary<string, (ushort, string)> outVal = new ConcurrentDictionary<string, (ushort, string)>();
             try
             {
                 lock (_lockObj)
@@ -427,7 +439,8 @@ namespace BRADAZA.Monitor.Database
                                     {
                                         // A malformed response row throws here, and the catch then
                                         // returns only the entries loaded so far.
-                                        outVal.TryAdd(ip, dataReader.GetString(1).DeSerializeObject<ZstpResponseDto>());
+                                        var response = dataReader.GetString(1).DeSerializeObject<ZstpResponseDto>();
+                                        outVal.TryAdd(ip, ((ushort)response.Code, response.CFBlockTarget));
                                     }
                                 }
                             }
@@ -443,7 +456,7 @@ namespace BRADAZA.Monitor.Database
             return outVal;
         }
 
-        public static void DeleteBlockCache()
+        public static bool DeleteBlockCache()
         {
             try
             {
@@ -461,19 +474,22 @@ namespace BRADAZA.Monitor.Database
                         }
                     }
                 }
+
+                return true;
             }
             catch (Exception ex)
             {
                 logger.Error(ex, $"DeleteBlockCache:  occur an error");
             }
 
+            return false;
         }
 
         /// <summary>
         /// Appends without a duplicate check; repeats are collapsed only when read back by
         /// GetBlockCache.
         /// </summary>
-        public static void AddBlockWebsiteCache(string wildcardDomain, ZstpResponseDto zstpResponse)
+        public static bool AddBlockWebsiteCache(string wildcardDomain, ZstpResponseDto zstpResponse)
         {
             try
             {
@@ -493,11 +509,23 @@ namespace BRADAZA.Monitor.Database
                         }
                     }
                 }
+
+                return true;
             }
             catch (Exception ex)
             {
                 logger.Error(ex, "AddBlockWebsiteCache occur an error: ");
             }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Stored as a response holding only the code and block target, as GetBlockCache reads it.
+        /// </summary>
+        public static bool AddBlockWebsiteCache(string wildcardDomain, ushort code, string blockTarget)
+        {
+            return AddBlockWebsiteCache(wildcardDomain, new ZstpResponseDto { Code = code, CFBlockTarget = blockTarget });
         }
 
         /// <summary>
@@ -549,10 +577,33 @@ namespace BRADAZA.Monitor.Database
         }
 
         /// <summary>
+        /// The unexpired realtime allow verdicts, each with its domain and expiry time.
+        /// </summary>
+        public static async Task<List<BaItemCache>> GetByPassListRealTime()
+        {
+            var outVal = await GetAllowBlockListRealTime();
+            foreach (var item in outVal)
+            {
+                item.Domain = item.Value;
+                item.ExpiredAt = DateTimeOffset.FromUnixTimeSeconds(item.Timestamp).LocalDateTime;
+            }
+
+            return outVal;
+        }
+
+        /// <summary>
         /// Deletes either everything or only rows whose time is earlier than the current timestamp.
         /// Time therefore holds an expiry, not a creation time.
         /// </summary>
-        public static void DeleteBlockByPassList(bool isDeleteAll = false)
+        /// <summary>
+        /// The name the app and the cache call; sourceType true deletes every row.
+        /// </summary>
+        public static bool DeleteByPassList(bool sourceType = false)
+        {
+            return DeleteBlockByPassList(sourceType);
+        }
+
+        public static bool DeleteBlockByPassList(bool isDeleteAll = false)
         {
             try
             {
@@ -574,11 +625,15 @@ namespace BRADAZA.Monitor.Database
                         }
                     }
                 }
+
+                return true;
             }
             catch (Exception ex)
             {
                 logger.Error(ex, "[SQL database] Delete white and block list failed");
             }
+
+            return false;
         }
 
         /// <summary>

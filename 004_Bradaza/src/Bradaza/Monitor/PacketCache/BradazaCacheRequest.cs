@@ -81,10 +81,10 @@ namespace BRADAZA.Monitor.PacketCache
             {
                 return;
             }
-            _ = _blockWebsiteCache.TryAdd(wildcardDomain, (data.Code, data.CFBlockTarget));
+            _ = _blockWebsiteCache.TryAdd(wildcardDomain, ((ushort)data.Code, data.CFBlockTarget));
             _ = Task.Run(() =>
             {
-                _ = SqlProvider.AddBlockWebsiteCache(wildcardDomain, data.Code, data.CFBlockTarget);
+                _ = SqlProvider.AddBlockWebsiteCache(wildcardDomain, (ushort)data.Code, data.CFBlockTarget);
             });
         }
 
@@ -155,7 +155,7 @@ namespace BRADAZA.Monitor.PacketCache
             }
             return false;
         }
-        public bool GetBlockPageCache(string wildcardDomain, out (ushort, string) blockInfo)
+        public bool GetBlockPageCache(string wildcardDomain, out (ushort Code, string BlockMessage) blockInfo)
         {
             return _blockWebsiteCache.TryGetValue(wildcardDomain, out blockInfo);
         }

@@ -4,7 +4,7 @@ namespace BRADAZA.Monitor.Proxy;
 /// A cached value with its timestamp and response code. The parameterless constructor leaves every
 /// member at its default.
 /// </summary>
-public class BaItemCache
+public partial class BaItemCache
 {
     public string Value { get; set; }
     public long Timestamp { get; set; }

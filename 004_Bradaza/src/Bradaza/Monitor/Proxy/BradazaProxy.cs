@@ -123,8 +123,8 @@ namespace BRADAZA.Monitor.Proxy
         /// </summary>
         private Dictionary<string, DateTime> _blockPageCheck = new Dictionary<string, DateTime>();
 
-        internal ConcurrentDictionary<(AddressFamily, uint), (int, DateTime)>
-            packetProcessIdMaps = new ConcurrentDictionary<(AddressFamily, uint), (int, DateTime)>();
+        internal ConcurrentDictionary<(AddressFamily, uint), (int ProcessId, DateTime LastedAccessTime)>
+            packetProcessIdMaps = new ConcurrentDictionary<(AddressFamily, uint), (int ProcessId, DateTime LastedAccessTime)>();
 
         public List<ApplicationInfoDto> WinStoreApplication = new List<ApplicationInfoDto>();
 
@@ -137,7 +137,9 @@ namespace BRADAZA.Monitor.Proxy
             // constructed without a valid port.
             _port = int.Parse(Core.Helpers.ConfigHelper.GetByKey("ZSTP_PORT"));
 
-            _apiHostName = appConfig.ApiHostName;
+            // The capture device resolves this as a host name, so only the host of the API base URL
+            // is kept.
+            _apiHostName = new Uri(appConfig.ApiHostName).Host;
             TrafficMonitor = new TrafficMonitor(sessionPushLog, this);
 
             _blockPageStatusCode = new List<int>
@@ -150,7 +152,7 @@ namespace BRADAZA.Monitor.Proxy
             _cacheRequest = new BradazaCacheRequest(mainApi);
         }
 
-        public async void StartCapturePacket(bool isRunInStartUp)
+        public async void StartCapturePacket(bool isRunInStartUp = false)
         {
             // Start and Stop take the same lock, so they never interleave, and a second start
             // while running does nothing.
@@ -499,7 +501,7 @@ namespace BRADAZA.Monitor.Proxy
                                             // TunnelZstpPacket.
                                             SaveCacheBaList(recivedData, wildcardDomainName);
 
-                                            zstpStatus = recivedData.Code;
+                                            zstpStatus = (ushort)recivedData.Code;
                                         }
                                     }
                                 }

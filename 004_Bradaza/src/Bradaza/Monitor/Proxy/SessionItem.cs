@@ -8,7 +8,6 @@
  */
 using BRADAZA.Core.Dtos;
 using BRADAZA.Core.Helpers;
-using BRADAZA.Core.HttpClients.Models.InspectionModels;
 using BRADAZA.Monitor.Common;
 using Newtonsoft.Json;
 using System;

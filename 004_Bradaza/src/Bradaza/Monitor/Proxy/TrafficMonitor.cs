@@ -27,9 +27,8 @@ using System.Timers;
 
 namespace BRADAZA.Monitor.Proxy
 {
-    public class BaItemCache
+    public partial class BaItemCache
     {
-        public BaItemCache() { }
         public BaItemCache(string value, DateTime time)
         {
             Domain = value;

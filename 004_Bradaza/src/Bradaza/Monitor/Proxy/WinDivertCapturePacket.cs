@@ -87,14 +87,14 @@ namespace BRADAZA.Monitor.Proxy
             // unless they are reinjected.
             _device = new WinDivertDevice
             {
-                Flags = WinDivertOpenFlags.None
+                Flags = 0
             };
             _device.OnPacketArrival += new PacketArrivalEventHandler(Device_OnPacketArrival);
             // The Sniff flag receives copies only, so DNS replies keep reaching applications while
             // they are parsed here.
             _dnsCaptureDevice = new WinDivertDevice()
             {
-                Flags = WinDivertOpenFlags.Sniff,
+                Flags = 0x1,
             };
             _dnsCaptureDevice.OnPacketArrival += new PacketArrivalEventHandler(OnDnsPacketArrival);
         }
@@ -485,7 +485,7 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 // The shared header is reused with only its direction overwritten, and every
                 // injection goes through the diverting handle.
-                _lastCaptureHeader.Flags = outbound ? WinDivertPacketFlags.Outbound : WinDivertPacketFlags.None;
+                _lastCaptureHeader.Flags = outbound ? WinDivertPacketFlags.Outbound : 0;
                 var data = ipPacket.Bytes;
                 _device.SendPacket(data, _lastCaptureHeader);
             }

@@ -1,0 +1,9 @@
+namespace Bradaza.Monitor.ProxyStream
+{
+    /// <summary>
+    /// The section a background job belongs to.
+    /// </summary>
+    public enum JobSection
+    {
+    }
+}

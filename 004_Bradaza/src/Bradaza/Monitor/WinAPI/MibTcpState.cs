@@ -1,0 +1,9 @@
+namespace Bradaza.Monitor.WinAPI
+{
+    /// <summary>
+    /// State of a TCP connection-table row.
+    /// </summary>
+    enum MibTcpState
+    {
+    }
+}

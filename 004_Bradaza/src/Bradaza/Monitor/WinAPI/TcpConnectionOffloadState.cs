@@ -1,0 +1,9 @@
+namespace Bradaza.Monitor.WinAPI
+{
+    /// <summary>
+    /// Offload state of a TCP connection-table row.
+    /// </summary>
+    enum TcpConnectionOffloadState
+    {
+    }
+}

@@ -1,0 +1,101 @@
+using Bradaza.Monitor.Common;
+using Bradaza.Monitor.Dns;
+using BRADAZA.Monitor.Common;
+using BRADAZA.Monitor.SNI;
+using DnsClient.Protocol;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Bradaza.Tests.Monitor.Capture
+{
+    public class HostNamingTests
+    {
+        // Replies as a resolver sends them: www.example.com A (behind a CNAME, with an EDNS OPT record) and AAAA.
+        [Theory]
+        [InlineData("8a418180000100020000000103777777076578616d706c6503636f6d0000010001" +
+            "c00c0005000100000e1000120465646765076578616d706c65036e657400" +
+            "c02d000100010000003c00045db8d70e" + "00002904d0000000000000", ResourceRecordType.A, "93.184.215.14")]
+        [InlineData("8a428180000100010000000003777777076578616d706c6503636f6d00001c0001" +
+            "c00c001c000100000e10001026062800022000010248189325c81946", ResourceRecordType.AAAA, "2606:2800:220:1:248:1893:25c8:1946")]
+        public void DnsReply_GivesQuestionAndAddress(string reply, ResourceRecordType type, string address)
+        {
+            var message = DnsMessageHandler.GetResponseMessage(new ArraySegment<byte>(Convert.FromHexString(reply)));
+
+            Assert.Equal("www.example.com", PacketUtil.CorrectDomainName(message.Questions.Single().QueryName));
+            var answer = message.Answers.First(x => x.RecordType == type);
+            Assert.Equal(IPAddress.Parse(address), answer is ARecord a ? a.Address : ((AaaaRecord)answer).Address);
+        }
+
+        // A host name is sent as SNI; an address is not, which the parser reports as -2.
+        [Theory]
+        [InlineData("bradaza.test", 12)]
+        [InlineData("127.0.0.1", -2)]
+        public void TlsParser_NamesSniHostOfRealClientHello(string targetHost, int expected)
+        {
+            var hello = ClientHello(targetHost);
+            var host = string.Empty;
+
+            Assert.Equal(expected, TlsParser.ParseTlsHeader(hello, hello.Length, ref host));
+            Assert.Equal(expected > 0 ? targetHost : string.Empty, host);
+            Assert.Equal(-1, TlsParser.ParseTlsHeader(hello, hello.Length - 1, ref host));
+        }
+
+        // Driven as WinDivertCapturePacket does: SYN, handshake ACK, then data segments on one ack.
+        [Fact]
+        public void ClientHelloReassembled_RebuildsHelloSplitOverTwoSegments()
+        {
+            var hello = ClientHello("bradaza.test");
+            var reassembler = new ClientHelloReassembled();
+            ushort port = 50123, midway = 50124;
+            reassembler.AddSynAckPacket(port, 1001);
+            reassembler.AddNew(port, 7001, 1001);
+            reassembler.AddNew(midway, 7001, 5000); // a connection caught after its SYN is never collected
+
+            foreach (var p in new[] { port, midway })
+            {
+                reassembler.Add(p, 7001, hello[..200]);
+                Assert.Null(reassembler.ReassembledTCP(p, 7001));
+                reassembler.Add(p, 7001, hello[200..]);
+            }
+
+            var rebuilt = reassembler.ReassembledTCP(port, 7001);
+            Assert.Equal(hello, rebuilt);
+            Assert.Null(reassembler.ReassembledTCP(midway, 7001));
+            var host = string.Empty;
+            TlsParser.ParseTlsHeader(rebuilt, rebuilt.Length, ref host);
+            Assert.Equal("bradaza.test", host);
+        }
+
+        /// <summary>
+        /// The first TLS record .NET's SslStream sends to a loopback listener.
+        /// </summary>
+        private static byte[] ClientHello(string targetHost)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = new TcpClient();
+            client.Connect((IPEndPoint)listener.LocalEndpoint);
+            using var server = listener.AcceptTcpClient();
+            server.ReceiveTimeout = 5000;
+            var ssl = new SslStream(client.GetStream());
+            var handshake = ssl.AuthenticateAsClientAsync(targetHost);
+            var hello = new List<byte>();
+            var buffer = new byte[4096];
+            while (hello.Count < 5 || hello.Count < 5 + (hello[3] << 8) + hello[4])
+            {
+                var read = server.GetStream().Read(buffer);
+                Assert.True(read > 0);
+                hello.AddRange(buffer[..read]);
+            }
+            server.Close();
+            listener.Stop();
+            Assert.ThrowsAny<Exception>(() => handshake.GetAwaiter().GetResult());
+            return hello.ToArray();
+        }
+    }
+}

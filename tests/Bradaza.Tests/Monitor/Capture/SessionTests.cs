@@ -1,0 +1,228 @@
+using BRADAZA.Consts;
+using BRADAZA.Core.Dtos;
+using BRADAZA.Core.Dtos.Authent;
+using BRADAZA.Core.Helpers;
+using BRADAZA.Core.HttpClientHelper.AuthHandler;
+using BRADAZA.Core.HttpClientHelper.Main;
+using BRADAZA.Monitor.Database;
+using BRADAZA.Monitor.Proxy;
+using BRADAZA.Monitor.SysLogHelper;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Net.Http.Headers;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using PacketDotNet;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Bradaza.Tests.Monitor.Capture
+{
+    public class SessionTests
+    {
+        private static readonly string LogsTemp = Path.Combine(GlobalUtilities.GetAppDataPath(), "logs_temp");
+        private static readonly string SessionLog = Path.Combine(LogsTemp, "sessions_logs", "session.log");
+
+        public SessionTests()
+        {
+            // What the installer creates.
+            foreach (var folder in new[] { "sessions_logs", "logs", "troubleshot_tmps" })
+            {
+                Directory.CreateDirectory(Path.Combine(LogsTemp, folder));
+            }
+            File.WriteAllText(SessionLog, string.Empty);
+            SqlProvider.Init();
+        }
+
+        [Fact]
+        public void StartCapturePacket_FailsAtDriverAndLogsIt()
+        {
+            var log = new MemoryTarget { Layout = "${message} ${exception:format=type}" };
+            LogManager.Setup().LoadConfiguration(c => c.ForLogger().WriteTo(log));
+            var proxy = NewProxy(Api());
+            try
+            {
+                proxy.StartCapturePacket();
+
+                Assert.False(proxy.IsRunning);
+                Assert.Contains(log.Logs, x => x.Contains("Failed to install windivert driver"));
+                Assert.Contains(log.Logs, x => x.Contains("Occur an error when start proxy") && x.Contains("DllNotFoundException"));
+            }
+            finally
+            {
+                StopLeftovers(proxy);
+                LogManager.Configuration = null;
+            }
+        }
+
+        // Only an opening SYN counts; a session idle 2.5 s is closed by its next packet and written by the 10 s job.
+        [Fact]
+        public async Task TrafficMonitor_CountsNewConnectionsAndSavesClosedSessions()
+        {
+            var storedToday = SqlProvider.GetScanSessionCurrentDay();
+            var proxy = NewProxy(Api());
+            var counts = new List<int>();
+            proxy.OnSessionIncrease += (_, count) => counts.Add(count);
+            proxy.StartCapturePacket(); // the driver fails here; the traffic monitor was started before it
+            try
+            {
+                await Send(proxy, "10.1.0.1", syn: true, ack: false);
+                await Send(proxy, "10.1.0.2", syn: true, ack: false);
+                await Send(proxy, "10.1.0.3", syn: false, ack: true);
+                await Send(proxy, "10.1.0.4", syn: true, ack: true);
+                await Task.Delay(3600); // FastDateTime ticks by the second
+                await Send(proxy, "10.1.0.1", syn: false, ack: true);
+
+                for (var i = 0; i < 60 && (File.ReadAllText(SessionLog).Length == 0 || SqlProvider.GetScanSessionCurrentDay() != storedToday + 2); i++)
+                {
+                    await Task.Delay(250);
+                }
+                Assert.Equal(new[] { 1, 2 }, counts);
+                Assert.Equal(storedToday + 2, SqlProvider.GetScanSessionCurrentDay());
+                var session = JsonArray(File.ReadAllLines(SessionLog).Single());
+                Assert.Equal(new object[] { "10.0.0.9", "10.1.0.1", 443L, "host1.test", "" }, session.Take(5));
+            }
+            finally
+            {
+                StopLeftovers(proxy);
+            }
+        }
+
+        [Fact]
+        public async Task SessionPushLog_WritesSessionLogAndUploadsIt()
+        {
+            using var apiHost = new ApiHost();
+            var pushLog = new SessionPushLog(Api());
+            var start = new DateTime(2024, 5, 1, 10, 0, 0);
+            pushLog.WritePacketLogToFile(new List<SessionItem>
+            {
+                new SessionItem { ClientIp = "10.0.0.9", TargetIp = "10.1.0.1", TargetPort = 443, Domain = "host1.test", Path = "", Type = "TCP",
+                    ResponseCode = 204, StartTimeObj = start, AccessTime = start.AddMilliseconds(1500), AppName = "Editor" },
+            });
+            var written = File.ReadAllText(SessionLog);
+            var fields = JsonArray(written.Trim());
+            Assert.Equal(new object[] { "10.0.0.9", "10.1.0.1", 443L, "host1.test", "", 1500L }, fields.Take(6));
+            Assert.Equal(11, fields.Length); // code 204 writes the short form, without the app fields
+
+            await pushLog.StartUploadSessionToBradazaCloude();
+
+            var (path, files) = apiHost.Requests.Single();
+            Assert.Equal("/data_collect/v1/win/session/node-1", path);
+            var zip = new ZipArchive(new MemoryStream(files.Single(x => x.Key.StartsWith("session_log_")).Value));
+            Assert.Equal(written, new StreamReader(zip.GetEntry("session.log").Open()).ReadToEnd());
+            Assert.Empty(File.ReadAllText(SessionLog));
+        }
+
+        [Fact]
+        public async Task SystemLogMonitor_UploadsErrorLogsOnce()
+        {
+            using var apiHost = new ApiHost();
+            File.WriteAllText(Path.Combine(LogsTemp, "logs", "system.evt"), "disk event");
+            File.WriteAllText(Path.Combine(LogsTemp, "troubleshot_tmps", "trace.txt"), "trace");
+            var appLog = Path.Combine(Path.GetTempPath(), "bradaza-test-app.log");
+            File.Delete(appLog);
+            LogManager.Setup().LoadConfiguration(c => c.ForLogger("Test").WriteTo(new FileTarget { FileName = appLog, Layout = "${message}" }));
+            try
+            {
+                LogManager.GetLogger("Test").Error("capture failed");
+                var monitor = new SystemLogMonitor(Api());
+
+                await monitor.ScanSystemErrorLog();
+                await monitor.ScanSystemErrorLog(); // nothing new: nothing sent
+
+                Assert.Equal(3, apiHost.Requests.Count);
+                var feedback = apiHost.Requests.Where(x => x.Path == "/endpoint/v1/feedback/node-1").SelectMany(x => x.Files).ToList();
+                Assert.Contains(feedback, x => x.Key.StartsWith("system_events_log_") && Encoding.UTF8.GetString(x.Value) == "{\"system.evt\":\"disk event\"}");
+                Assert.Contains(feedback, x => x.Key.StartsWith("sys_troubleshots_log_") && Encoding.UTF8.GetString(x.Value) == "{\"trace.txt\":\"trace\"}");
+                var errorZip = apiHost.Requests.Single(x => x.Path.StartsWith("/data_collect/")).Files.Single(x => x.Key.StartsWith("error_log_")).Value;
+                var entry = new ZipArchive(new MemoryStream(errorZip)).Entries.Single();
+                Assert.Equal("capture failed", new StreamReader(entry.Open()).ReadToEnd().Trim());
+                Assert.Empty(Directory.GetFiles(Path.Combine(LogsTemp, "logs")).Concat(Directory.GetFiles(Path.Combine(LogsTemp, "troubleshot_tmps"))));
+            }
+            finally
+            {
+                LogManager.Configuration = null;
+            }
+        }
+
+        /// <summary>
+        /// The API client as the app builds it, signed in with an unexpired token.
+        /// </summary>
+        private static BradazaRestApiConsumer Api()
+        {
+            UserSessionInfo.Node_UUID = "node-1";
+            var exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+            var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":" + exp + "}")).TrimEnd('=') + ".sig";
+            return new BradazaRestApiConsumer(ConfigHelper.GetByKey("API_HOST"), new OAuthentHandler(null) { AccessToken = token }, ConfigHelper.GetByKey("API_VERSION"));
+        }
+
+        private static BradazaProxy NewProxy(IBradazaApiConsumer api)
+        {
+            return new BradazaProxy(api, null, new SessionPushLog(api), new AppConfigDto { ApiHostName = ConfigHelper.GetByKey("API_HOST") });
+        }
+
+        private static void StopLeftovers(BradazaProxy proxy)
+        {
+            proxy.TrafficMonitor.Stop();
+            BlockRequestHost.Stop();
+        }
+
+        private static Task Send(BradazaProxy proxy, string destination, bool syn, bool ack)
+        {
+            var tcp = new TcpPacket(50000, 443) { Synchronize = syn, Acknowledgment = ack };
+            var ip = new IPv4Packet(IPAddress.Parse("10.0.0.9"), IPAddress.Parse(destination)) { PayloadPacket = tcp };
+            return proxy.TrafficMonitor.MonitorTrafic(ip, tcp, 204, "host" + destination[^1] + ".test");
+        }
+
+        private static object[] JsonArray(string line)
+        {
+            return line.DeSerializeObject<object[]>();
+        }
+
+        /// <summary>
+        /// API_HOST on loopback: answers 200 and keeps each request's path and form files by file name.
+        /// </summary>
+        private sealed class ApiHost : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+            public readonly List<(string Path, Dictionary<string, byte[]> Files)> Requests = new();
+
+            public ApiHost()
+            {
+                _listener.Prefixes.Add(ConfigHelper.GetByKey("API_HOST") + "/");
+                _listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (_listener.IsListening)
+                    {
+                        var context = await _listener.GetContextAsync();
+                        var files = new Dictionary<string, byte[]>();
+                        var boundary = context.Request.HasEntityBody ? MediaTypeHeaderValue.Parse(context.Request.ContentType).Boundary.Value.Trim('"') : null;
+                        var reader = new MultipartReader(boundary ?? "-", context.Request.InputStream);
+                        for (var section = boundary == null ? null : await reader.ReadNextSectionAsync(); section != null; section = await reader.ReadNextSectionAsync())
+                        {
+                            var body = new MemoryStream();
+                            await section.Body.CopyToAsync(body);
+                            files[section.GetContentDispositionHeader().FileName.Value.Trim('"')] = body.ToArray();
+                        }
+                        lock (Requests)
+                        {
+                            Requests.Add((context.Request.Url.AbsolutePath, files));
+                        }
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose() => _listener.Close();
+        }
+    }
+}
