@@ -1,5 +1,4 @@
-// Stand-in for the LiveCharts.Wpf library, written from the app's callers:
-// an axis of a cartesian chart; MinValue (NaN = from the data) sets where the plotted range starts.
+// Stand-in for the LiveCharts.Wpf library, written from the app's callers: an axis of a cartesian chart.
 using System.Collections.ObjectModel;
 
 namespace LiveCharts.Wpf

@@ -1,5 +1,5 @@
 // Stand-in for the LiveCharts.Wpf library, written from the app's callers:
-// a plain chart panel holding its series (each series draws itself over the whole panel) and axes.
+// a plain panel holding its series (as children, so their bindings see the data context) and axes.
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;

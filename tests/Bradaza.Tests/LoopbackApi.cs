@@ -1,4 +1,6 @@
 using BRADAZA.Core.Helpers;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Net.Http.Headers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,11 +12,11 @@ namespace Bradaza.Tests
 {
     /// <summary>
     /// Test helper: an HTTP server at API_HOST (loopback) that answers each path with the reply
-    /// the test sets and keeps every request it received.
+    /// the test sets and keeps every request it received, with the files of a multipart body.
     /// </summary>
     public sealed class LoopbackApi : IDisposable
     {
-        public record Received(string Method, string Path, string Authorization, string Body);
+        public record Received(string Method, string Path, string Authorization, string Body, Dictionary<string, byte[]> Files);
 
         private readonly HttpListener _listener = new HttpListener();
         public readonly List<Received> Requests = new List<Received>();
@@ -34,7 +36,18 @@ namespace Bradaza.Tests
                 HttpListenerContext ctx;
                 try { ctx = await _listener.GetContextAsync(); } catch { return; }
                 var body = new StreamReader(ctx.Request.InputStream, Encoding.Latin1).ReadToEnd();
-                lock (Requests) Requests.Add(new Received(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, ctx.Request.Headers["Authorization"], body));
+                var files = new Dictionary<string, byte[]>();
+                if (ctx.Request.ContentType?.StartsWith("multipart/") == true)
+                {
+                    var reader = new MultipartReader(MediaTypeHeaderValue.Parse(ctx.Request.ContentType).Boundary.Value.Trim('"'), new MemoryStream(Encoding.Latin1.GetBytes(body)));
+                    for (var section = await reader.ReadNextSectionAsync(); section != null; section = await reader.ReadNextSectionAsync())
+                    {
+                        var data = new MemoryStream();
+                        await section.Body.CopyToAsync(data);
+                        files[section.GetContentDispositionHeader().FileName.Value.Trim('"')] = data.ToArray();
+                    }
+                }
+                lock (Requests) Requests.Add(new Received(ctx.Request.HttpMethod, ctx.Request.Url.AbsolutePath, ctx.Request.Headers["Authorization"], body, files));
                 var (status, text) = Reply(ctx.Request.Url.AbsolutePath);
                 ctx.Response.StatusCode = status;
                 if (status != 204 && text != null)

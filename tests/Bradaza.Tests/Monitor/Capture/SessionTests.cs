@@ -7,8 +7,6 @@ using BRADAZA.Core.HttpClientHelper.Main;
 using BRADAZA.Monitor.Database;
 using BRADAZA.Monitor.Proxy;
 using BRADAZA.Monitor.SysLogHelper;
-using Microsoft.AspNetCore.WebUtilities;
-using Microsoft.Net.Http.Headers;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -99,7 +97,7 @@ namespace Bradaza.Tests.Monitor.Capture
         [Fact]
         public async Task SessionPushLog_WritesSessionLogAndUploadsIt()
         {
-            using var apiHost = new ApiHost();
+            using var apiHost = new LoopbackApi();
             var pushLog = new SessionPushLog(Api());
             var start = new DateTime(2024, 5, 1, 10, 0, 0);
             pushLog.WritePacketLogToFile(new List<SessionItem>
@@ -114,7 +112,7 @@ namespace Bradaza.Tests.Monitor.Capture
 
             await pushLog.StartUploadSessionToBradazaCloude();
 
-            var (path, files) = apiHost.Requests.Single();
+            var (path, files) = (apiHost.Requests.Single().Path, apiHost.Requests[0].Files);
             Assert.Equal("/data_collect/v1/win/session/node-1", path);
             var zip = new ZipArchive(new MemoryStream(files.Single(x => x.Key.StartsWith("session_log_")).Value));
             Assert.Equal(written, new StreamReader(zip.GetEntry("session.log").Open()).ReadToEnd());
@@ -124,7 +122,7 @@ namespace Bradaza.Tests.Monitor.Capture
         [Fact]
         public async Task SystemLogMonitor_UploadsErrorLogsOnce()
         {
-            using var apiHost = new ApiHost();
+            using var apiHost = new LoopbackApi();
             File.WriteAllText(Path.Combine(LogsTemp, "logs", "system.evt"), "disk event");
             File.WriteAllText(Path.Combine(LogsTemp, "troubleshot_tmps", "trace.txt"), "trace");
             var appLog = Path.Combine(Path.GetTempPath(), "bradaza-test-app.log");
@@ -159,9 +157,7 @@ namespace Bradaza.Tests.Monitor.Capture
         private static BradazaRestApiConsumer Api()
         {
             UserSessionInfo.Node_UUID = "node-1";
-            var exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
-            var token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":" + exp + "}")).TrimEnd('=') + ".sig";
-            return new BradazaRestApiConsumer(ConfigHelper.GetByKey("API_HOST"), new OAuthentHandler(null) { AccessToken = token }, ConfigHelper.GetByKey("API_VERSION"));
+            return new BradazaRestApiConsumer(ConfigHelper.GetByKey("API_HOST"), new OAuthentHandler(null) { AccessToken = LoopbackApi.Jwt(3600) }, ConfigHelper.GetByKey("API_VERSION"));
         }
 
         private static BradazaProxy NewProxy(IBradazaApiConsumer api)
@@ -185,44 +181,6 @@ namespace Bradaza.Tests.Monitor.Capture
         private static object[] JsonArray(string line)
         {
             return line.DeSerializeObject<object[]>();
-        }
-
-        /// <summary>
-        /// API_HOST on loopback: answers 200 and keeps each request's path and form files by file name.
-        /// </summary>
-        private sealed class ApiHost : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            public readonly List<(string Path, Dictionary<string, byte[]> Files)> Requests = new();
-
-            public ApiHost()
-            {
-                _listener.Prefixes.Add(ConfigHelper.GetByKey("API_HOST") + "/");
-                _listener.Start();
-                _ = Task.Run(async () =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        var context = await _listener.GetContextAsync();
-                        var files = new Dictionary<string, byte[]>();
-                        var boundary = context.Request.HasEntityBody ? MediaTypeHeaderValue.Parse(context.Request.ContentType).Boundary.Value.Trim('"') : null;
-                        var reader = new MultipartReader(boundary ?? "-", context.Request.InputStream);
-                        for (var section = boundary == null ? null : await reader.ReadNextSectionAsync(); section != null; section = await reader.ReadNextSectionAsync())
-                        {
-                            var body = new MemoryStream();
-                            await section.Body.CopyToAsync(body);
-                            files[section.GetContentDispositionHeader().FileName.Value.Trim('"')] = body.ToArray();
-                        }
-                        lock (Requests)
-                        {
-                            Requests.Add((context.Request.Url.AbsolutePath, files));
-                        }
-                        context.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose() => _listener.Close();
         }
     }
 }

@@ -125,7 +125,8 @@ namespace Bradaza.Tests.Monitor.Proxy
         public async Task Verdicts_AreKeptAcrossRestartAndRefreshedFromTheApi()
         {
             FreshDb();
-            using var api = new ApiPeer();
+            using var api = new LoopbackApi { Reply = _ => (200, "{\"version\":\"7\",\"sha256\":{\"allow\":{\"domain\":[\"ab12\"]}}}") };
+            int Hits() => api.Requests.Count(r => r.Path.Contains("/balist/"));
             var before = new BradazaCacheRequest(null);
             before.AddWhiteListRealtimeCache("*.allowed.test", 600);
             before.AddBlockPageCache("*.blocked.test", new ZstpResponseDto { Code = 451, CFBlockTarget = "t" });
@@ -137,10 +138,10 @@ namespace Bradaza.Tests.Monitor.Proxy
             {
                 proxy.StartCapturePacket();
                 await Until(() => proxy.CheckCache("*.blocked.test") == 451 && proxy.CheckCache("*.allowed.test") == 204);
-                Assert.Equal((0, 2), (proxy.CheckCache("*.expired.test"), api.Hits));
+                Assert.Equal((0, 2), (proxy.CheckCache("*.expired.test"), Hits()));
 
                 proxy.RefreshBaList();
-                await Until(() => api.Hits == 4);
+                await Until(() => Hits() == 4);
                 Assert.Equal((0, 0), (proxy.CheckCache("*.blocked.test"), proxy.CheckCache("*.allowed.test")));
                 Assert.Empty(SqlProvider.GetBlockCache());
                 Assert.Empty(await SqlProvider.GetByPassListRealTime());

@@ -28,7 +28,7 @@ namespace Bradaza.Tests.Monitor.Proxy
     /// </summary>
     internal static class ProxyKit
     {
-        internal static readonly string Token = "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"exp\":4102444800}")).TrimEnd('=') + ".sig";
+        internal static readonly string Token = LoopbackApi.Jwt(3600);
 
         internal static BradazaProxy NewProxy()
         {
@@ -128,38 +128,6 @@ namespace Bradaza.Tests.Monitor.Proxy
                 var request = Decrypt(body);
                 await stream.WriteAsync(reply(Encoding.UTF8.GetString(Convert.FromBase64String((string)request["sk"]))));
                 return request;
-            }
-
-            public void Dispose() => _listener.Stop();
-        }
-
-        /// <summary>The API at API_HOST: answers every bypass-list request with one list and counts them.</summary>
-        internal sealed class ApiPeer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            internal int Hits;
-
-            internal ApiPeer()
-            {
-                _listener.Prefixes.Add(ConfigHelper.GetByKey("API_HOST") + "/");
-                _listener.Start();
-                _ = Serve();
-            }
-
-            private async Task Serve()
-            {
-                for (var i = 0; i < 50; i++)
-                {
-                    var context = await _listener.GetContextAsync();
-                    if (context.Request.Url.AbsolutePath.Contains("/balist/"))
-                    {
-                        Hits++;
-                    }
-                    var body = Encoding.UTF8.GetBytes("{\"version\":\"7\",\"sha256\":{\"allow\":{\"domain\":[\"ab12\"]}}}");
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(body);
-                    context.Response.Close();
-                }
             }
 
             public void Dispose() => _listener.Stop();

@@ -592,10 +592,6 @@ namespace BRADAZA.Monitor.Database
         }
 
         /// <summary>
-        /// Deletes either everything or only rows whose time is earlier than the current timestamp.
-        /// Time therefore holds an expiry, not a creation time.
-        /// </summary>
-        /// <summary>
         /// The name the app and the cache call; sourceType true deletes every row.
         /// </summary>
         public static bool DeleteByPassList(bool sourceType = false)
@@ -603,6 +599,10 @@ namespace BRADAZA.Monitor.Database
             return DeleteBlockByPassList(sourceType);
         }
 
+        /// <summary>
+        /// Deletes either everything or only rows whose time is earlier than the current timestamp.
+        /// Time therefore holds an expiry, not a creation time.
+        /// </summary>
         public static bool DeleteBlockByPassList(bool isDeleteAll = false)
         {
             try
