@@ -42,7 +42,7 @@ namespace BRADAZA.Core.Consts
         public const string Success3 = "202";
         public const string Success4 = "203";
         public const string Success5 = "204";
-        public const string Success6 = "206";
+        public const string Success6 = "205";
         public const string PaymentRequired = "402";
         public const string LimitMaxDevice = "4031";
         public const string LimitMaxDevice2 = "4032";
