@@ -18,7 +18,6 @@ namespace BRADAZA.Core.Consts
         // Login modes, sent as the {mode} segment of the oauth paths.
         public const string MZC_MODE = "mzc";
         public const string COGNITO_MODE = "cognito";
-        public const string VALLARIA_MODE = "vallaria";
     }
 
     /// <summary>

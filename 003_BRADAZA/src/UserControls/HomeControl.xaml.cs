@@ -226,9 +226,9 @@ namespace BRADAZA.UserControls
         {
             try
             {
-                // The portal button is shown and wired only in VALLARIA_MODE. In other modes it
+                // The portal button is shown and wired only in MZC_MODE (admin). In other modes it
                 // stays collapsed from the XAML.
-                if (UserSessionInfo.Mode == AppConsts.VALLARIA_MODE)
+                if (UserSessionInfo.Mode == AppConsts.MZC_MODE)
                 {
                     btnBradazaPortal.Visibility = Visibility.Visible;
                     btnBradazaPortal.Click += OnPortalCLick;
@@ -465,7 +465,6 @@ namespace BRADAZA.UserControls
                     }
                 };
                 authTokenCheck.Start();
-                _appJobs.Add(authTokenCheck);
             }
             catch (Exception e)
             {
@@ -559,9 +558,9 @@ namespace BRADAZA.UserControls
                 _isActive = !statusGrey.Contains(statusNomarlize);
                 this.Dispatcher.Invoke(() =>
                 {
-                    // Grey statuses get a mode-specific hint. VALLARIA points to the portal, with
+                    // Grey statuses get a mode-specific hint. MZC (admin) points to the portal, with
                     // "renew" for expired or deactivated plans and "activate" otherwise.
-                    if (statusGrey.Contains(statusNomarlize) && UserSessionInfo.Mode == AppConsts.VALLARIA_MODE)
+                    if (statusGrey.Contains(statusNomarlize) && UserSessionInfo.Mode == AppConsts.MZC_MODE)
                     {
                         COLOR_STATUS = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom("#AEAEB2");
                         statusImageRight.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Resources/img/bg_3.png", UriKind.Relative));

@@ -1,15 +1,20 @@
 using Bradaza.Monitor.Common;
 using Bradaza.Monitor.Dns;
 using BRADAZA.Monitor.Common;
+using BRADAZA.Monitor.Proxy;
 using BRADAZA.Monitor.SNI;
 using DnsClient.Protocol;
+using PacketDotNet;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Xunit;
+using static Bradaza.Tests.Monitor.Proxy.ProxyKit;
 
 namespace Bradaza.Tests.Monitor.Capture
 {
@@ -45,30 +50,35 @@ namespace Bradaza.Tests.Monitor.Capture
             Assert.Equal(-1, TlsParser.ParseTlsHeader(hello, hello.Length - 1, ref host));
         }
 
-        // Driven as WinDivertCapturePacket does: SYN, handshake ACK, then data segments on one ack.
+        // Fed to the capture path as WinDivert hands it over: SYN, handshake ACK, then the hello in
+        // two segments on one ack, the last with PSH; a connection caught after its SYN is never named.
         [Fact]
-        public void ClientHelloReassembled_RebuildsHelloSplitOverTwoSegments()
+        public void CapturePath_NamesAddressFromClientHelloSplitOverTwoSegments()
         {
             var hello = ClientHello("bradaza.test");
-            var reassembler = new ClientHelloReassembled();
-            ushort port = 50123, midway = 50124;
-            reassembler.AddSynAckPacket(port, 1001);
-            reassembler.AddNew(port, 7001, 1001);
-            reassembler.AddNew(midway, 7001, 5000); // a connection caught after its SYN is never collected
-
-            foreach (var p in new[] { port, midway })
+            var proxy = NewProxy();
+            // Its constructor loads the WinDivert driver (Windows only): set the two fields the path reads.
+            var capture = RuntimeHelpers.GetUninitializedObject(typeof(WinDivertCapturePacket));
+            FieldInfo Field(string name) => typeof(WinDivertCapturePacket).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            Field("Client").SetValue(capture, proxy);
+            Field("_clientHelloPackets").SetValue(capture, new ClientHelloReassembled());
+            var process = typeof(WinDivertCapturePacket).GetMethod("ProcessDetectSNIInfo", BindingFlags.NonPublic | BindingFlags.Instance);
+            void Send(string to, ushort port, uint seq, bool syn, byte[] data, bool push = false)
             {
-                reassembler.Add(p, 7001, hello[..200]);
-                Assert.Null(reassembler.ReassembledTCP(p, 7001));
-                reassembler.Add(p, 7001, hello[200..]);
+                var tcp = new TcpPacket(port, 443) { SequenceNumber = seq, AcknowledgmentNumber = syn ? 0u : 7001u, Synchronize = syn, Acknowledgment = !syn, Push = push, PayloadData = data };
+                process.Invoke(capture, new object[] { new IPv4Packet(IPAddress.Parse("10.0.0.2"), IPAddress.Parse(to)) { PayloadPacket = tcp }, tcp });
             }
 
-            var rebuilt = reassembler.ReassembledTCP(port, 7001);
-            Assert.Equal(hello, rebuilt);
-            Assert.Null(reassembler.ReassembledTCP(midway, 7001));
-            var host = string.Empty;
-            TlsParser.ParseTlsHeader(rebuilt, rebuilt.Length, ref host);
-            Assert.Equal("bradaza.test", host);
+            Send("192.0.2.10", 50123, 1000, true, Array.Empty<byte>());
+            foreach (var (to, port) in new[] { ("192.0.2.10", (ushort)50123), ("192.0.2.11", (ushort)50124) })
+            {
+                Send(to, port, 1001, false, Array.Empty<byte>());
+                Send(to, port, 1001, false, hello[..200]);
+                Send(to, port, 1201, false, hello[200..], push: true);
+            }
+
+            Assert.Equal("bradaza.test", proxy.DnsLookup[IPAddress.Parse("192.0.2.10")]);
+            Assert.False(proxy.DnsLookup.ContainsKey(IPAddress.Parse("192.0.2.11")));
         }
 
         /// <summary>

@@ -60,7 +60,8 @@ namespace Bradaza.Tests.Monitor.Proxy
 
         /// <summary>
         /// A request reaching the block page host for a blocked host gets the page of its code;
-        /// the block is counted once (not again within 3 s, not for a host that is not blocked).
+        /// the block is counted once (not again within 3 s, not for a host that is not blocked),
+        /// and a second blocked host seconds later adds to the same threat bucket.
         /// </summary>
         [Theory]
         [InlineData(301, "known to be malicious", false)]
@@ -75,13 +76,18 @@ namespace Bradaza.Tests.Monitor.Proxy
             try
             {
                 proxy.StartCapturePacket();
-                var ip = IPAddress.Parse("192.0.2.2");
-                proxy.DnsLookup[ip] = "www.blocked.test";
-                var host = proxy.GetDomainNameLookup(ip, out var wildcard);
-                using (new ZstpPeer(Reply("encrypted", code)))
+                async Task<string> Block(string address, string name)
                 {
-                    Assert.Equal(code, await proxy.ProcessZstpRequest(ip, 80, host, wildcard));
+                    var ip = IPAddress.Parse(address);
+                    proxy.DnsLookup[ip] = name;
+                    var named = proxy.GetDomainNameLookup(ip, out var wildcard);
+                    using (new ZstpPeer(Reply("encrypted", code)))
+                    {
+                        Assert.Equal(code, await proxy.ProcessZstpRequest(ip, 80, named, wildcard));
+                    }
+                    return named;
                 }
+                var host = await Block("192.0.2.2", "www.blocked.test");
 
                 using var http = new HttpClient();
                 async Task<string> Get(string name)
@@ -99,6 +105,11 @@ namespace Bradaza.Tests.Monitor.Proxy
 
                 Assert.Equal(1, events);
                 Assert.Equal(1, SqlProvider.GetThreatLocal(out _).Single().Value);
+
+                await Task.Delay(1100);
+                await Get(await Block("192.0.2.3", "www.other.test"));
+                Assert.Equal(2, events);
+                Assert.Equal(2, SqlProvider.GetThreatLocal(out _).Single().Value);
             }
             finally
             {

@@ -659,14 +659,14 @@ namespace BRADAZA.Monitor.Proxy
         /// With isInit the current key is set to localData, overwriting any earlier count.
         /// Otherwise the count is raised by one and persisted. For example, init with 5 followed by
         /// two blocks saves 6 and then 7. A new key, and so a fresh count, starts whenever the
-        /// formatted time changes.
+        /// threat bucket (Utilities.GetThreatTime) changes.
         /// </summary>
         private void InspectThreatByDay(int localData = 0, bool isInit = false)
         {
             lock (_threatDayDictionary)
             {
                 {
-                    var keyThreat = DateTime.Now
+                    var keyThreat = Core.Helpers.Utilities.GetThreatTime()
                         .ToString(AppConsts.DATE_TIME_FORMAT_HOURS);
 
                     // Init Dictionary

@@ -326,18 +326,17 @@ namespace BRADAZA.Monitor.Proxy
                             // acknowledgement number, because the server has sent no data yet, so
                             // that pair is the key that collects them.
                             _clientHelloPackets.Add(tcpPacket.SourcePort, tcpPacket.AcknowledgmentNumber, tcpPacket.PayloadData);
-                            if (!tcpPacket.Push)
+                            // Tried on every segment, PSH or not: it stays null until the hello
+                            // is whole.
+                            var reassembledTcp = _clientHelloPackets.ReassembledTCP(tcpPacket.SourcePort, tcpPacket.AcknowledgmentNumber);
+                            if (reassembledTcp != null)
                             {
-                                var reassembledTcp = _clientHelloPackets.ReassembledTCP(tcpPacket.SourcePort, tcpPacket.AcknowledgmentNumber);
-                                if (reassembledTcp != null)
+                                var sni = DetectSNIByClientHello(reassembledTcp.ToArray(), reassembledTcp.Length);
+                                if (!string.IsNullOrEmpty(sni))
                                 {
-                                    var sni = DetectSNIByClientHello(reassembledTcp.ToArray(), reassembledTcp.Length);
-                                    if (!string.IsNullOrEmpty(sni))
-                                    {
-                                        // TryAdd keeps an existing mapping, and names learned from
-                                        // SNI share the map with names learned from DNS.
-                                        Client.DnsLookup.TryAdd(ipPacket.DestinationAddress, sni);
-                                    }
+                                    // TryAdd keeps an existing mapping, and names learned from
+                                    // SNI share the map with names learned from DNS.
+                                    Client.DnsLookup.TryAdd(ipPacket.DestinationAddress, sni);
                                 }
                             }
                         }
