@@ -59,7 +59,7 @@ namespace BRADAZA.Consts
                 lock (_installLogLock)
                 {
                     File.AppendAllText(Path.Combine(GetAppDataPath(), INSTALL_LOG_FILE),
-                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
+                        DateTime.Now.ToString(Core.Consts.AppConsts.DATE_TIME_FORMAT_HOURS) + " " + message + Environment.NewLine);
                 }
             }
             catch (Exception ex)

@@ -326,8 +326,8 @@ namespace BRADAZA.Monitor.Proxy
                             // acknowledgement number, because the server has sent no data yet, so
                             // that pair is the key that collects them.
                             _clientHelloPackets.Add(tcpPacket.SourcePort, tcpPacket.AcknowledgmentNumber, tcpPacket.PayloadData);
-                            // Tried on every segment, PSH or not: it stays null until the hello
-                            // is whole.
+                            // Tried on every data segment; it stays null until the whole hello
+                            // has arrived.
                             var reassembledTcp = _clientHelloPackets.ReassembledTCP(tcpPacket.SourcePort, tcpPacket.AcknowledgmentNumber);
                             if (reassembledTcp != null)
                             {
