@@ -345,7 +345,7 @@ namespace BRADAZA.SetupDependences
                     CultureInfo provider = new CultureInfo("en-US");
                     // Formatting and parsing back drops the fractional seconds. For example,
                     // 10:00:30.750 now gives a start of 10:05:30.
-                    DateTime startDateTime = Convert.ToDateTime(DateTime.Now.AddMinutes(5).ToString("MM/dd/yyyy HH:mm:ss"), provider);
+                    DateTime startDateTime = Convert.ToDateTime(DateTime.Now.AddMinutes(5).ToString("MM/dd/yyyy HH:mm:ss", provider), provider);
                     trigger.StartBoundary = startDateTime;
 
                     // Hourly check update
@@ -371,21 +371,18 @@ namespace BRADAZA.SetupDependences
 
             try
             {
-                string wCertificateFileName = "BradazaCert.pfx";
+                string wCertificateFileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "BradazaCert.pfx");
                 // Writing to the LocalMachine TrustedPeople store needs an elevated process.
                 using (X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine))
                 {
-                    // The relative file name is resolved against the current working directory,
-                    // not the assembly folder, and the file is opened with an empty password.
-                    // MachineKeySet with PersistKeySet keeps the private key in the machine key
-                    // store after this process ends.
+                    // The file sits beside this assembly and is opened with an empty password. Trust
+                    // needs only the public certificate, so any private key is loaded ephemerally
+                    // and never written to a key store.
                     X509Certificate2 cert = new X509Certificate2(wCertificateFileName, "",
-                        X509KeyStorageFlags.MachineKeySet
-                        | X509KeyStorageFlags.Exportable
-                        | X509KeyStorageFlags.PersistKeySet);
+                        X509KeyStorageFlags.EphemeralKeySet);
 
                     store.Open(OpenFlags.ReadWrite);
-                    store.Add(cert);
+                    store.Add(new X509Certificate2(cert.RawData));
                 }
             }
             catch (Exception ex)
@@ -430,7 +427,12 @@ namespace BRADAZA.SetupDependences
                 string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Ixtanix_Bradaza");
                 if (Directory.Exists(appDataPath))
                 {
-                    Directory.Delete(appDataPath, recursive: true);
+                    // A file still held by the running app does not skip the Run value below.
+                    try
+                    {
+                        Directory.Delete(appDataPath, recursive: true);
+                    }
+                    catch { }
                 }
 
                 // If the Run key is missing, OpenSubKey returns null and the resulting exception
@@ -482,7 +484,7 @@ namespace BRADAZA.SetupDependences
             catch { }
 
             // Processes are killed before the update folder is deleted so that their files are not
-            // in use. An exception from any Kill ends this loop and skips the remaining names.
+            // in use. A process that has exited or denies access does not stop the others.
             try
             {
                 // Kill all process before remove bradaza
@@ -491,7 +493,11 @@ namespace BRADAZA.SetupDependences
                 {
                     foreach (Process applicationProcess in Process.GetProcessesByName(processName))
                     {
-                        applicationProcess.Kill();
+                        try
+                        {
+                            applicationProcess.Kill();
+                        }
+                        catch { }
                     }
                 }
             }

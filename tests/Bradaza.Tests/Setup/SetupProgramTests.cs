@@ -2,6 +2,8 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using BRADAZA.SetupDependences;
 using WindowsFirewallHelper;
 using Xunit;
@@ -69,6 +71,22 @@ namespace Bradaza.Tests.Setup
             Run("--install");
 
             Assert.Equal(1L, Sql("SELECT count(*) FROM WhiteList WHERE value = 'a.test' AND responseCode IS NULL"));
+        }
+
+        [Fact]
+        public void Install_FromAnotherFolder_FindsTheCertificateBesideTheProgram()
+        {
+            string pfx = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "BradazaCert.pfx");
+            using (var key = ECDsa.Create())
+            using (var cert = new CertificateRequest("CN=Bradaza", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)))
+                File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, ""));
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(_root);
+            try { Run("--install"); }
+            finally { Directory.SetCurrentDirectory(cwd); File.Delete(pfx); }
+
+            // The file is found; the step then fails at the machine store, read-only here.
+            Assert.Contains("X509Store.Open", File.ReadAllText(Path.Combine(AppData, "install.log")));
         }
 
         [Fact]
