@@ -246,9 +246,11 @@ namespace BRADAZA
                             WindowStyle = ProcessWindowStyle.Normal,
                             CreateNoWindow = false,
                             UseShellExecute = false,
-                            RedirectStandardError = true
+                            // Not redirected: nothing reads the stream, and a full pipe would
+                            // block the upgrader.
+                            RedirectStandardError = false
                         }
-                    );
+                    )?.Dispose();
 
                     // This marker file drives a single new-version toast. The toast appears after
                     // a 1.5 second delay, and the file is then deleted so the toast does not

@@ -144,7 +144,7 @@ namespace BRADAZA
 
                     var deploymentOperation = packageManager.AddPackageByUriAsync(externalPackageUri, options);
 
-                    ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
+                    using ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
                     deploymentOperation.Completed = (depProgress, status) => { opCompletedEvent.Set(); };
                     // Blocks this thread until the operation's Completed handler signals. If the
                     // operation has already finished, WinRT calls the handler when it is assigned,
@@ -193,7 +193,7 @@ namespace BRADAZA
                 var removeOperation = new PackageManager().RemovePackageAsync(packageFullName);
 
                 // Synchronously wait for the removal to complete
-                ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
+                using ManualResetEvent opCompletedEvent = new ManualResetEvent(false);
                 // Blocks until the removal finishes. Its status is never inspected, so only
                 // exceptions reach the log.
                 removeOperation.Completed = (depProgress, status) => { opCompletedEvent.Set(); };

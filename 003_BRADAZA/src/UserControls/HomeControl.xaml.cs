@@ -53,6 +53,12 @@ namespace BRADAZA.UserControls
         private bool _isActive = false;
         private string _chartStrokeColor = COLOR_DEFAULT;
         private List<System.Timers.Timer> _appJobs;
+        /// <summary>
+        /// The one token-check timer, kept outside _appJobs so a network-down stop leaves it
+        /// running. Static, as the proxy it restarts is one for the app: each activation, on this or
+        /// a later home page, replaces the last one.
+        /// </summary>
+        private static System.Timers.Timer _authTokenCheck;
         private DateTime CheckAccessTokenPaymentRequiredExpiredTime = DateTime.Now.AddMinutes(-30);
         public ChartValues<ObservablePoint> ThreatSeries { get; set; }
         private object dataMapper;
@@ -161,12 +167,16 @@ namespace BRADAZA.UserControls
                 return;
             }
 
-            // The lock covers only stamping the time and starting the task. The task itself is
-            // awaited after the lock is released.
+            // The lock covers only checking and stamping the time and starting the task. The task
+            // itself is awaited after the lock is released.
             await _networkChangeLockTask.WaitAsync();
             Task networkTask;
             try
             {
+                if ((FastDateTime.Now - _networkChangeLastTime) < TimeSpan.FromSeconds(5))
+                {
+                    return;
+                }
                 _networkChangeLastTime = FastDateTime.Now;
                 networkTask = Task.Run(async () =>
                 {
@@ -234,7 +244,7 @@ namespace BRADAZA.UserControls
                     btnBradazaPortal.Click += OnPortalCLick;
                 }
 
-                var taskSessionScanDb = Task.Factory.StartNew(async () =>
+                var taskSessionScanDb = Task.Run(async () =>
                 {
                     await this.InitThreatChartData();
                 });
@@ -316,6 +326,8 @@ namespace BRADAZA.UserControls
                     {
                         _bradazaProxy.IsRunInStartUp = false;
                     }
+                    _bradazaProxy.OnSessionIncrease -= OnSessionIncrease;
+                    _bradazaProxy.OnBlockPageEvent -= OnBlockPageDetected;
                     _bradazaProxy.OnSessionIncrease += OnSessionIncrease;
                     _bradazaProxy.OnBlockPageEvent += OnBlockPageDetected;
                 }
@@ -333,6 +345,8 @@ namespace BRADAZA.UserControls
             logger.Info($"[Trace] 365 Stop Bradaza Service");
             proxyServer.Stop();
             StopTimerJob();
+            // The token-check timer would restart capture; the next activation makes a new one.
+            _authTokenCheck?.Dispose();
         }
 
         /// <summary>
@@ -416,7 +430,8 @@ namespace BRADAZA.UserControls
                 };
                 timerScanEvt.Start();
                 _appJobs.Add(timerScanEvt);
-                var authTokenCheck = new System.Timers.Timer();
+                _authTokenCheck?.Dispose();
+                var authTokenCheck = _authTokenCheck = new System.Timers.Timer();
                 // Checks the token and network every 15 seconds.
                 authTokenCheck.Interval = 15 * 1000;
                 authTokenCheck.Elapsed += async (object source, ElapsedEventArgs e) =>

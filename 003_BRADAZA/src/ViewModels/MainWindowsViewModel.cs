@@ -57,7 +57,8 @@ namespace BRADAZA.ViewModels
 
             // The start page is chosen on a background task so the constructor can return at once
             // with the welcome page; OnViewChange is then called from that task, not from the
-            // constructor's thread.
+            // constructor's thread. The welcome page is set first, so the task's navigation wins.
+            CurrentPageViewModel = new WelcomeViewModel();
             Task.Run(async () =>
             {
                 var startForm = await GetBoostrapForm(isFromStartUp);
@@ -75,9 +76,12 @@ namespace BRADAZA.ViewModels
                     Data = startForm.Item1.NavigateData
                 };
                 OnViewChange(this, new EventArgs<PageEventArgsData>(e));
-            });
-
-            CurrentPageViewModel = new WelcomeViewModel();
+            }).ContinueWith(t =>
+            {
+                // A failed start check falls back to the login page, as an invalid token does.
+                logger.Error(t.Exception, "[Trace] Choose start page occur an error");
+                OnViewChange(this, new EventArgs<PageEventArgsData>(new PageEventArgsData() { PageId = "login" }));
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             OAuthTokenInvalidHandler();
 
