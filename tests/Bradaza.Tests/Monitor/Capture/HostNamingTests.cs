@@ -81,6 +81,23 @@ namespace Bradaza.Tests.Monitor.Capture
             Assert.False(proxy.DnsLookup.ContainsKey(IPAddress.Parse("192.0.2.11")));
         }
 
+        // The tunnel host does not resolve: the endpoint after it still goes into the ignore list.
+        [Fact]
+        public void IgnoreList_KeepsHostsAfterFailingLookup()
+        {
+            var capture = RuntimeHelpers.GetUninitializedObject(typeof(WinDivertCapturePacket));
+            var ignore = new List<IPAddress>();
+            foreach (var (name, value) in new (string, object)[] { ("_zstpServerAddress", "zstp.invalid"), ("_bradazaEndpoint", "localhost"),
+                ("WNS_HOSTS", Array.Empty<string>()), ("_ipAddressIgnore", ignore), ("_logger", NLog.LogManager.GetLogger("test")) })
+            {
+                typeof(WinDivertCapturePacket).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(capture, value);
+            }
+
+            typeof(WinDivertCapturePacket).GetMethod("GetIPAddressIgnore", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(capture, null);
+
+            Assert.Contains(IPAddress.Loopback, ignore);
+        }
+
         /// <summary>
         /// The first TLS record .NET's SslStream sends to a loopback listener.
         /// </summary>

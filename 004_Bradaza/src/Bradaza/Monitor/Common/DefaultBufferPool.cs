@@ -43,20 +43,23 @@ namespace BRADAZA.Monitor.Common
 
         /// <summary>
         /// Copies until end of stream or cancellation, calling onCopy with each chunk after it is
-        /// written. The buffer is always returned, even when a read or write throws.
+        /// written. The buffer is always returned, even when a read or write throws; after a
+        /// cancellation that leaves a read pending, only once that read ends.
         /// </summary>
         internal static async Task CopyToAsync(this Stream input, Stream output, Action<byte[], int, int> onCopy, DefaultBufferPool bufferPool, CancellationToken cancellationToken)
         {
             var buffer = bufferPool.GetBuffer();
+            Task<int> read = null;
 
             try
             {
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     // WithCancellation yields 0 when cancelled first, which the check below treats
-                    // like end of stream. The underlying read may still finish later into a buffer
-                    // already returned to the pool.
-                    var bytesRead = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken).WithCancellation(cancellationToken);
+                    // like end of stream. The underlying read may still finish later into the
+                    // buffer, so the finally block holds it back until then.
+                    read = input.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                    var bytesRead = await read.WithCancellation(cancellationToken);
 
                     if (bytesRead == 0 || cancellationToken.IsCancellationRequested)
                     {
@@ -72,7 +75,14 @@ namespace BRADAZA.Monitor.Common
             }
             finally
             {
-                bufferPool.ReturnBuffer(buffer);
+                if (read == null || read.IsCompleted)
+                {
+                    bufferPool.ReturnBuffer(buffer);
+                }
+                else
+                {
+                    _ = read.ContinueWith(_ => bufferPool.ReturnBuffer(buffer), TaskScheduler.Default);
+                }
             }
         }
 

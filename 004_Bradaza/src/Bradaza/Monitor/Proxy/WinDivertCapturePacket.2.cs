@@ -98,12 +98,19 @@ namespace BRADAZA.Monitor.Proxy
             catch (Exception ex)
             {
                 _logger.Info("[Trace] 104 start packet capture engine error");
-                // Only an access-denied failure is rethrown; any other startup error is logged and
-                // swallowed, leaving Started false.
+                _logger.Error(ex, "Start packet capture engine error");
+                // A handle opened or started before the failure is stopped and closed, and every
+                // failure is rethrown, access denied with its own message, so the caller knows
+                // capture did not start.
+                _dnsCaptureDevice.StopCapture();
+                _dnsCaptureDevice.Close();
+                _device.StopCapture();
+                _device.Close();
                 if (ex.Message.IndexOf("access is denied", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     throw new Exception("Access denied! Could not open WinDivert driver! Make sure the app is running with admin privilege.", ex);
                 }
+                throw;
             }
         }
 
@@ -177,15 +184,12 @@ namespace BRADAZA.Monitor.Proxy
             // Also reached from Dispose; when only one handle is running, nothing is stopped or
             // closed here.
             if (!Started) { _logger.Info($"[Trace] 252 Started: {Started}"); return; }
+            // Handlers stay attached, so a later StartCapture on this instance raises packet
+            // events again; Dispose detaches them.
             _device.StopCapture();
             _dnsCaptureDevice.StopCapture();
             _device.Close();
             _dnsCaptureDevice.Close();
-
-            // Handlers are detached, so after StopCapture a later StartCapture opens devices that
-            // raise no packet events.
-            _device.OnPacketArrival -= Device_OnPacketArrival;
-            _dnsCaptureDevice.OnPacketArrival -= OnDnsPacketArrival;
         }
 
         public void Dispose()
@@ -197,6 +201,8 @@ namespace BRADAZA.Monitor.Proxy
 
                 _disposed = true;
                 StopCapture();
+                _device.OnPacketArrival -= Device_OnPacketArrival;
+                _dnsCaptureDevice.OnPacketArrival -= OnDnsPacketArrival;
                 _device.Dispose();
                 _dnsCaptureDevice.Dispose();
 

@@ -135,26 +135,32 @@ namespace BRADAZA.Monitor.Proxy
                 _device.Open(new DeviceConfiguration());
 
                 _device.StartCapture();
-                // The sender loop runs for the life of the capture and checks the token between
-                // batches.
+                // The sender loop runs for the life of the capture and checks this start's token
+                // between batches and while it sleeps.
+                var token = _cancellationTokenSource.Token;
                 _ = Task.Run(async () =>
                 {
-                    await SendPacketTask();
+                    await SendPacketTask(token);
                 });
                 _logger.Info($"[Trace] 110 Packets capture engine started.");
             }
             catch (Exception ex)
             {
-                // Cancelling stops a sender loop that may already be running. Only access-denied
-                // errors are rethrown; any other failure is only logged, and the caller is not
-                // told.
+                // Cancelling stops a sender loop that may already be running, and a handle opened
+                // or started before the failure is stopped and closed. Every failure is rethrown,
+                // access denied with its own message, so the caller knows capture did not start.
                 _cancellationTokenSource.Cancel();
+                _dnsCaptureDevice.StopCapture();
+                _dnsCaptureDevice.Close();
+                _device.StopCapture();
+                _device.Close();
                 _logger.Info($"[Trace] 104 start packet capture engine error: {ex.Message}");
                 _logger.Error(ex, "Start packet capture engine error");
                 if (ex.Message.IndexOf("access is denied", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     throw new Exception("Access denied! Could not open WinDivert driver! Make sure the app is running with admin privilege.", ex);
                 }
+                throw;
             }
         }
 
@@ -163,16 +169,24 @@ namespace BRADAZA.Monitor.Proxy
             try
             {
                 _ipAddressIgnore.Clear();
-                // Resolved in order: tunnel host, endpoint, then the notification hosts. A single
-                // failing lookup jumps to the outer catch, so the hosts after it are left out of
-                // the list.
+                // Resolved in order: tunnel host, endpoint, then the notification hosts. A failing
+                // lookup is logged and the hosts after it are still resolved.
                 var list = new List<string> { _zstpServerAddress, _bradazaEndpoint };
                 list.AddRange(WNS_HOSTS);
                 foreach (var item in list)
                 {
                     // Every address returned, IPv4 and IPv6 alike, is added; the lookup blocks
                     // until DNS answers.
-                    var dns = System.Net.Dns.GetHostEntry(item);
+                    IPHostEntry dns;
+                    try
+                    {
+                        dns = System.Net.Dns.GetHostEntry(item);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, $"[Trace] Failed to resolve {item} to ignore capture");
+                        continue;
+                    }
                     if (dns != null && dns.AddressList.Any())
                     {
                         foreach (var ip in dns.AddressList)
@@ -246,11 +260,11 @@ namespace BRADAZA.Monitor.Proxy
             }
         }
 
-        private async Task SendPacketTask()
+        private async Task SendPacketTask(CancellationToken token)
         {
             // Reused for every batch to avoid allocating a list per drain.
             List<IPPacket> packets = new List<IPPacket>();
-            while (!_cancellationTokenSource.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 lock (_packetQueue)
                 {
@@ -285,8 +299,8 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 else
                 {
-                    // Sleeps until a producer tops up the semaphore.
-                    await _packetSenderSemaphore.WaitAsync();
+                    // Sleeps until a producer tops up the semaphore; cancelling ends the loop here.
+                    await _packetSenderSemaphore.WaitAsync(token);
                 }
             }
         }
@@ -656,16 +670,14 @@ namespace BRADAZA.Monitor.Proxy
                 return;
             }
             // Cancelling first ends the sender loop at its next check; each handle is stopped
-            // before it is closed, and then the handlers are detached.
+            // before it is closed. The handlers stay attached, so a later StartCapture on this
+            // instance receives packets again.
             _cancellationTokenSource.Cancel();
             _device.StopCapture();
             _dnsCaptureDevice.StopCapture();
 
             _device.Close();
             _dnsCaptureDevice.Close();
-
-            _device.OnPacketArrival -= new PacketArrivalEventHandler(Device_OnPacketArrival);
-            _dnsCaptureDevice.OnPacketArrival -= new PacketArrivalEventHandler(OnDnsPacketArrival);
         }
         public void Dispose()
         {
@@ -676,6 +688,8 @@ namespace BRADAZA.Monitor.Proxy
                 // waiting again.
                 _disposed = true;
                 StopCapture();
+                _device.OnPacketArrival -= new PacketArrivalEventHandler(Device_OnPacketArrival);
+                _dnsCaptureDevice.OnPacketArrival -= new PacketArrivalEventHandler(OnDnsPacketArrival);
                 _device.Dispose();
                 _dnsCaptureDevice.Dispose();
             }
