@@ -13,11 +13,12 @@ namespace BRADAZA.Core.Helpers
         public static List<AntivirusInfoDto> GetAntivirusStatus()
         {
             var result = new List<AntivirusInfoDto>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "root\\SecurityCenter2",
                     "SELECT * FROM AntivirusProduct");
+            using ManagementObjectCollection products = searcher.Get();
 
-            foreach (ManagementObject queryObj in searcher.Get())
+            foreach (ManagementObject queryObj in products)
             {
                 // Throws if ProductState is missing or not a uint, and the loop stops at the first
                 // such product.

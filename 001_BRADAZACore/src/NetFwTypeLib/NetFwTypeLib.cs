@@ -42,13 +42,16 @@ namespace NetFwTypeLib
 	}
 
 	/// <summary>
-	/// Only FirewallEnabled is declared; DispId 2 must match the COM interface.
+	/// Only FirewallEnabled is declared, after a gap for the Type getter that comes first in the
+	/// COM vtable; DispId 2 must match the COM interface.
 	/// </summary>
 	[ComImport]
 	[Guid("174A0DDA-E9F9-449D-993B-21AB667CA456")]
 	[TypeIdentifier]
 	public interface INetFwProfile
 	{
+		void _VtblGap1_1();
+
 		[DispId(2)]
 		bool FirewallEnabled
 		{

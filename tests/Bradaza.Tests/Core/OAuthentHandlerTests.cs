@@ -18,7 +18,7 @@ namespace Bradaza.Tests.Core
         [InlineData(200, "200", TokenEventArgs.TokenValid)]
         [InlineData(200, BradazaResponseCodeV2.LimitMaxDevice3, TokenEventArgs.LimitDevices)]
         [InlineData(200, "500", TokenEventArgs.TokenInvalid)]
-        [InlineData(500, null, TokenEventArgs.TokenException)]
+        [InlineData(500, null, TokenEventArgs.TokenInvalid)]
         public async Task SignIn_ExchangesTheCodeAndStoresTheLogin(int status, string codeV2, string expected)
         {
             ConfigHelper.RemoveLoginConfig();
@@ -85,6 +85,20 @@ namespace Bradaza.Tests.Core
                 Assert.Equal(TokenEventArgs.TokenInvalid, invalidEvent);
             }
             Assert.Equal(status == 402, licenseEvent);
+        }
+
+        [Fact]
+        public async Task KeepSession_ForcedRefreshBeforeAnyAccessToken()
+        {
+            var newToken = LoopbackApi.Jwt(3600);
+            using var api = new LoopbackApi();
+            api.Reply = _ => (200, "{\"access_token\":\"" + newToken + "\",\"refresh_token\":\"r-2\"}");
+            var handler = NewHandler();
+            handler.RefreshToken = "r-1";
+
+            Assert.Null(handler.GetAccessTokenValue());
+            Assert.Equal(TokenStatusEnum.Valid, await handler.CheckOAuthToken(AppConsts.MZC_MODE, forceRefreshToken: true));
+            Assert.Equal(newToken, handler.GetAccessTokenValue());
         }
 
         [Fact]

@@ -40,6 +40,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
 
         //Flow token
         private SemaphoreSlim _refreshTokenLock = new SemaphoreSlim(1, 1);
+        private readonly object _accessTokenLock = new object();
 
         private RefreshTokenResultCacheObj _refreshTokenResultCache = new RefreshTokenResultCacheObj();
         private TimeSpan _refreshTokenCacheTimeout = TimeSpan.FromSeconds(5);
@@ -143,9 +144,9 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
             }
             else
             {
-                // Locks on the token string itself; if AccessToken is null, lock throws
-                // ArgumentNullException.
-                lock (AccessToken)
+                // Locks on a field of its own, since AccessToken may be null, empty or replaced
+                // during the refresh.
+                lock (_accessTokenLock)
                 {
                     // The timestamp is set before the call, so concurrent callers within 5 s read
                     // the previous cached status while the refresh is running.
@@ -269,7 +270,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
 
         /// <summary>
         /// Persists the tokens together with the session fields so the login survives a restart.
-        /// Username is stored from Email.
+        /// Username is stored from the session's Username.
         /// </summary>
         private void SaveNewTokenInfo(string accessToken, string refreshToken)
         {
@@ -283,7 +284,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
                 RefreshToken = RefreshToken,
                 Email = UserSessionInfo.Email,
                 Mode = UserSessionInfo.Mode,
-                Username = UserSessionInfo.Email,
+                Username = UserSessionInfo.Username,
                 UserUId = UserSessionInfo.UserUId,
                 Node_UUID = UserSessionInfo.Node_UUID,
                 ChannelUri = UserSessionInfo.ChannelUri,
@@ -320,7 +321,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
         public string GetAccessTokenValue()
         {
             var result = string.Empty;
-            lock (AccessToken)
+            lock (_accessTokenLock)
             {
                 result = AccessToken;
             }
