@@ -68,14 +68,14 @@ namespace BRADAZA.Core.HttpClientHelper
                 try
                 {
                     // Deserializing replaces the instance, so the status set above is lost and
-                    // must be applied again. An empty body yields null, which keeps the instance
-                    // made above.
-                    bodyResponse = JsonConvert.DeserializeObject<TResult>(await response.Content.ReadAsStringAsync()) ?? bodyResponse;
+                    // must be applied again.
+                    bodyResponse = JsonConvert.DeserializeObject<TResult>(await response.Content.ReadAsStringAsync());
                 }
                 finally
                 {
                     // In finally so the status is stamped even when JSON parsing fails; the parse
-                    // exception still propagates.
+                    // exception still propagates. If the body is empty, DeserializeObject yields
+                    // null and this line throws.
                     bodyResponse.StatusCode = response.StatusCode;
                 }
 

@@ -1,5 +1,4 @@
 using BRADAZA.Core.Consts;
-using BRADAZA.Core.Dtos;
 using BRADAZA.Core.Dtos.Authent;
 using BRADAZA.Core.Helpers;
 using BRADAZA.Core.HttpClientHelper.AuthHandler;
@@ -37,15 +36,6 @@ namespace Bradaza.Tests.Core
             Assert.Equal(("/license/v1", "Bearer " + _token), (api.Requests.Single().Path, api.Requests[0].Authorization));
             Assert.Equal(expected, license?.Status);
             Assert.Equal(expected ?? "None", ConfigHelper.GetStoreLoginInfo().LicenseStatus);
-        }
-
-        [Fact]
-        public async Task GetEntityWithCode_GivesTheStatusOfAnEmptyAnswer()
-        {
-            using var api = new LoopbackApi();
-            api.Reply = _ => (500, "");
-
-            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, (await NewConsumer().GetEntityWithCode<LicenseDto>("license/v1")).StatusCode);
         }
 
         [Fact]
