@@ -140,7 +140,7 @@ namespace BRADAZA.Core.HttpClientHelper
                 }
                 try
                 {
-                    bodyResponse = JsonConvert.DeserializeObject<TResult>(await response.Content.ReadAsStringAsync());
+                    bodyResponse = JsonConvert.DeserializeObject<TResult>(await response.Content.ReadAsStringAsync()) ?? bodyResponse;
                 }
                 finally
                 {
