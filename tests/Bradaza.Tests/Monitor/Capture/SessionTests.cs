@@ -7,16 +7,20 @@ using BRADAZA.Core.HttpClientHelper.Main;
 using BRADAZA.Monitor.Database;
 using BRADAZA.Monitor.Proxy;
 using BRADAZA.Monitor.SysLogHelper;
+using Bradaza.Tests.Monitor.Proxy;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
 using PacketDotNet;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -40,12 +44,15 @@ namespace Bradaza.Tests.Monitor.Capture
             SqlProvider.Init();
         }
 
+        // What the failed start had set going is stopped again: no block page host, no session counting.
         [Fact]
-        public void StartCapturePacket_FailsAtDriverAndLogsIt()
+        public async Task StartCapturePacket_FailsAtDriverAndLogsIt()
         {
             var log = new MemoryTarget { Layout = "${message} ${exception:format=type}" };
             LogManager.Setup().LoadConfiguration(c => c.ForLogger().WriteTo(log));
             var proxy = NewProxy(Api());
+            var counted = 0;
+            proxy.OnSessionIncrease += (_, _) => counted++;
             try
             {
                 proxy.StartCapturePacket();
@@ -53,6 +60,11 @@ namespace Bradaza.Tests.Monitor.Capture
                 Assert.False(proxy.IsRunning);
                 Assert.Contains(log.Logs, x => x.Contains("Failed to install windivert driver"));
                 Assert.Contains(log.Logs, x => x.Contains("Occur an error when start proxy") && x.Contains("DllNotFoundException"));
+                using var probe = new TcpClient();
+                Assert.Throws<SocketException>(() => probe.Connect(IPAddress.Loopback, BlockRequestHost.V4HttpsProxyPort));
+                await Send(proxy, "10.3.0.1", syn: true, ack: false);
+                await Task.Delay(300);
+                Assert.Equal(0, counted);
             }
             finally
             {
@@ -61,15 +73,17 @@ namespace Bradaza.Tests.Monitor.Capture
             }
         }
 
-        // Only an opening SYN counts; a session idle 2.5 s is closed by its next packet and written by the 10 s job.
+        // Only an opening SYN counts, on top of the stored 7-day count (reloaded at a date change); a session
+        // idle 2.5 s is closed by its next packet or else by the 10 s job, which writes it.
         [Fact]
         public async Task TrafficMonitor_CountsNewConnectionsAndSavesClosedSessions()
         {
-            var storedToday = SqlProvider.GetScanSessionCurrentDay();
+            SqlProvider.UpdateScanSession(5); // today's stored count
+            var week = SqlProvider.GetSessionScanLocal7Day();
             var proxy = NewProxy(Api());
             var counts = new List<int>();
-            proxy.OnSessionIncrease += (_, count) => counts.Add(count);
-            proxy.StartCapturePacket(); // the driver fails here; the traffic monitor was started before it
+            proxy.TrafficMonitor.SetSessionCountCallback(counts.Add);
+            proxy.TrafficMonitor.Start();
             try
             {
                 await Send(proxy, "10.1.0.1", syn: true, ack: false);
@@ -79,18 +93,61 @@ namespace Bradaza.Tests.Monitor.Capture
                 await Task.Delay(3600); // FastDateTime ticks by the second
                 await Send(proxy, "10.1.0.1", syn: false, ack: true);
 
-                for (var i = 0; i < 60 && (File.ReadAllText(SessionLog).Length == 0 || SqlProvider.GetScanSessionCurrentDay() != storedToday + 2); i++)
+                for (var i = 0; i < 60 && (File.ReadAllText(SessionLog).Length == 0 || SqlProvider.GetScanSessionCurrentDay() != 7); i++)
                 {
                     await Task.Delay(250);
                 }
-                Assert.Equal(new[] { 1, 2 }, counts);
-                Assert.Equal(storedToday + 2, SqlProvider.GetScanSessionCurrentDay());
-                var session = JsonArray(File.ReadAllLines(SessionLog).Single());
-                Assert.Equal(new object[] { "10.0.0.9", "10.1.0.1", 443L, "host1.test", "" }, session.Take(5));
+                Assert.Equal(new[] { week + 1, week + 2 }, counts);
+                Assert.Equal(7, SqlProvider.GetScanSessionCurrentDay());
+                var sessions = File.ReadAllLines(SessionLog).Select(JsonArray).ToList();
+                Assert.Equal(new object[] { "10.0.0.9", "10.1.0.1", 443L, "host1.test", "" }, sessions[0].Take(5));
+                Assert.Equal(new[] { "10.1.0.1", "10.1.0.1", "10.1.0.2", "10.1.0.3", "10.1.0.4" }, sessions.Select(x => (string)x[1]).Order());
+
+                // A date change: today has no count yet.
+                ((ConcurrentDictionary<string, int>)typeof(TrafficMonitor).GetField("_sessionDayDictionary", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(proxy.TrafficMonitor)).Clear();
+                await Send(proxy, "10.1.0.5", syn: true, ack: false);
+                await Send(proxy, "10.1.0.6", syn: true, ack: false);
+                await ProxyKit.Until(() => counts.Count == 4);
+                Assert.Equal(new[] { week + 3, week + 4 }, counts.Skip(2)); // the stored 7-day count now holds the first two
             }
             finally
             {
                 StopLeftovers(proxy);
+            }
+        }
+
+        // A restart leaves one consumer: while it is busy, a producer past 100 queued packets waits, and
+        // goes on as soon as the consumer has drained the queue.
+        [Fact]
+        public async Task TrafficMonitor_RestartedHasOneConsumerThatReleasesWaitingProducers()
+        {
+            var proxy = NewProxy(Api());
+            var busy = new ManualResetEventSlim();
+            proxy.TrafficMonitor.SetSessionCountCallback(_ => busy.Wait());
+            proxy.TrafficMonitor.Start();
+            proxy.TrafficMonitor.Stop();
+            proxy.TrafficMonitor.Start();
+            try
+            {
+                await Send(proxy, "10.2.0.1", syn: true, ack: false); // the consumer is held in the count callback
+                await Task.Delay(200);
+                for (var i = 0; i <= 100; i++)
+                {
+                    await Send(proxy, "10.2.1." + i, syn: false, ack: true);
+                    await Task.Delay(i == 0 ? 200 : 0); // time for a second consumer to take the first
+                }
+                var waiting = Send(proxy, "10.2.0.2", syn: false, ack: true);
+                await Task.Delay(300);
+                Assert.False(waiting.IsCompleted);
+
+                busy.Set();
+                Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(500)));
+            }
+            finally
+            {
+                busy.Set();
+                proxy.TrafficMonitor.Stop();
             }
         }
 

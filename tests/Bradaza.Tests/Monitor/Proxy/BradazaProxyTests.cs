@@ -16,31 +16,43 @@ namespace Bradaza.Tests.Monitor.Proxy
 {
     public class BradazaProxyTests
     {
-        private static Func<string, byte[]> Reply(string kind, int code) => sessionKey => kind switch
+        private static Func<string, byte[]> Reply(string kind, int code) => sessionKey =>
         {
-            "six" => new byte[] { 0, 2, 0, 2, (byte)(code >> 8), (byte)code },
-            _ => Frame(Encrypt($"{{\"id\":\"9\",\"code\":{code},\"RWH\":[],\"CF_block_target\":\"policy-message\"}}", sessionKey),
-                kind == "badlength" ? 1 : 0)
+            if (kind == "six")
+            {
+                return new byte[] { 0, 2, 0, 2, (byte)(code >> 8), (byte)code };
+            }
+            var target = kind == "long" ? new string('x', 1100) : "policy-message";
+            var body = Encrypt($"{{\"id\":\"9\",\"code\":{code},\"RWH\":[],\"CF_block_target\":\"{target}\"}} ", sessionKey);
+            if (kind == "tampered")
+            {
+                body[^23] ^= 0x2A; // the JSON's trailing space, just before the 22-byte integrity packet
+            }
+            return Frame(body, kind == "badlength" ? 1 : 0);
         };
 
         /// <summary>
         /// One verdict per connection: permit cached as realtime allow, a block code in the block
-        /// cache, any other code allowed for a short while; a bare 6-byte status, a wrong length
-        /// field and an unreachable server are not cached.
+        /// cache, any other code allowed for a short while, a token failure not cached; a reply
+        /// longer than one read is read whole; a bare 6-byte status, a wrong length field, a reply
+        /// altered in transit and an unreachable server are not cached.
         /// </summary>
         [Theory]
         [InlineData("encrypted", 204, 204, 204)]
         [InlineData("encrypted", 451, 451, 451)]
-        [InlineData("encrypted", 403, 403, 204)]
+        [InlineData("encrypted", 500, 500, 204)]
+        [InlineData("encrypted", 403, 403, 0)]
+        [InlineData("long", 204, 204, 204)]
         [InlineData("six", 403, 403, 0)]
         [InlineData("badlength", 204, 400, 0)]
+        [InlineData("tampered", 204, 400, 0)]
         [InlineData("none", 0, 400, 0)]
         public async Task ProcessZstpRequest_AsksThePolicyServerAndCachesItsVerdict(string kind, int code, int status, int cached)
         {
             var proxy = NewProxy();
             try
             {
-                proxy.StartCapturePacket();
+                StartWithoutDriver(proxy);
                 using var peer = kind == "none" ? null : new ZstpPeer(Reply(kind, code));
 
                 Assert.Equal(status, await proxy.ProcessZstpRequest(IPAddress.Parse("192.0.2.1"), 443, "www.site.test", "*.site.test"));
@@ -54,7 +66,7 @@ namespace Bradaza.Tests.Monitor.Proxy
             }
             finally
             {
-                Halt(proxy);
+                Halt();
             }
         }
 
@@ -75,7 +87,7 @@ namespace Bradaza.Tests.Monitor.Proxy
             proxy.OnBlockPageEvent += (_, _) => events++;
             try
             {
-                proxy.StartCapturePacket();
+                StartWithoutDriver(proxy);
                 async Task<string> Block(string address, string name)
                 {
                     var ip = IPAddress.Parse(address);
@@ -113,8 +125,20 @@ namespace Bradaza.Tests.Monitor.Proxy
             }
             finally
             {
-                Halt(proxy);
+                Halt();
             }
+        }
+
+        /// <summary>
+        /// Stopping the block page host before one was ever made (a first start that failed
+        /// early) does nothing.
+        /// </summary>
+        [Fact]
+        public void BlockRequestHost_StopBeforeAnyHostIsMade_DoesNothing()
+        {
+            BlockRequestHost.Stop();
+            typeof(BlockRequestHost).GetField("_blockPageHost", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            BlockRequestHost.Stop();
         }
 
         /// <summary>
@@ -159,7 +183,7 @@ namespace Bradaza.Tests.Monitor.Proxy
             }
             finally
             {
-                Halt(proxy);
+                Halt();
             }
         }
     }

@@ -16,8 +16,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -38,12 +40,19 @@ namespace Bradaza.Tests.Monitor.Proxy
             return new BradazaProxy(api, auth, new SessionPushLog(api), new AppConfigDto { ApiHostName = host });
         }
 
-        /// <summary>Here the start fails at the driver and leaves the traffic monitor running: stop it too.</summary>
-        internal static void Halt(BradazaProxy proxy)
+        /// <summary>
+        /// Here the start fails at the driver and stops again; what a running proxy has besides the
+        /// driver is set going by hand: a live cancellation source and the block page host.
+        /// </summary>
+        internal static void StartWithoutDriver(BradazaProxy proxy)
         {
-            proxy.Stop();
-            proxy.TrafficMonitor.Stop();
+            proxy.StartCapturePacket();
+            typeof(BradazaProxy).GetField("_cancellationTokenSource", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(proxy, new CancellationTokenSource());
+            BlockRequestHost.Start();
         }
+
+        internal static void Halt() => BlockRequestHost.Stop();
 
         internal static void FreshDb()
         {

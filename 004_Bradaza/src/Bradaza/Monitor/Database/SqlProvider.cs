@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 namespace BRADAZA.Monitor.Database
 {
     /// <summary>
-    /// Static SQLite access layer. Every method except SaveConfigByKey serializes on _lockObj and
+    /// Static SQLite access layer. Every method serializes on _lockObj and
     /// opens a fresh connection per call; failures are logged and swallowed, so callers get
     /// defaults (0, empty string, empty collections) instead of exceptions.
     /// </summary>
@@ -336,8 +336,9 @@ namespace BRADAZA.Monitor.Database
                 string strUpdate = @"update AppConfigs set value = @value where key = @key";
                 string strInsert = @"insert into AppConfigs(key, value) values(@key, @value)";
                 string strSelect = @"select 1 from AppConfigs where key = @key LIMIT 1";
-                // Unlike the other methods this runs outside _lockObj, so two concurrent saves of
-                // a new key can both insert.
+                // Like the other methods this runs under _lockObj, so two concurrent saves of a
+                // new key cannot both insert.
+                lock (_lockObj)
                 using (var connection = new SQLiteConnection(Connection))
                 {
                     connection.Open();

@@ -96,8 +96,8 @@ public class BlockRequestHost
 
     public static void Stop()
     {
-        // This throws if Start was never called or failed before the host was created.
-        _blockPageHost.Stop();
+        // Nothing to stop if Start was never called or failed before the host was created.
+        _blockPageHost?.Stop();
     }
 
     private static FirewallResponse OnFirewallCheck(FirewallRequest request)
@@ -129,13 +129,9 @@ public class BlockRequestHost
 
             var rpHtml = _newMessageHandler(request);
 
-            messageInfo.MessageType = MessageType.Response;
-            messageInfo.ProxyNextAction = ProxyNextAction.DropConnection;
-            messageInfo.BodyContentType = "text/html";
-            messageInfo.Headers.Add("Date", DateTimeOffset.UtcNow.ToString());
-
             // An empty or null result from the handler falls back to the template page on disk.
-            // The host is HTML-encoded before it is inserted into the page.
+            // The host is HTML-encoded before it is inserted into the page. The message is turned
+            // into a response only once its body is ready, so a failure passes the original on.
             if (!string.IsNullOrEmpty(rpHtml))
             {
                 messageInfo.Body = Encoding.UTF8.GetBytes(rpHtml);
@@ -148,6 +144,11 @@ public class BlockRequestHost
                 htmlContent = htmlContent.Replace("{{blockMessage}}", System.Net.WebUtility.HtmlEncode(request.Host));
                 messageInfo.Body = Encoding.UTF8.GetBytes(htmlContent);
             }
+
+            messageInfo.MessageType = MessageType.Response;
+            messageInfo.ProxyNextAction = ProxyNextAction.DropConnection;
+            messageInfo.BodyContentType = "text/html";
+            messageInfo.Headers.Add("Date", DateTimeOffset.UtcNow.ToString("r"));
         }
         catch (Exception e)
         {

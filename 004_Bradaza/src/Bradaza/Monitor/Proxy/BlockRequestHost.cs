@@ -96,8 +96,9 @@ namespace BRADAZA.Monitor.Proxy
 
         public static void Stop()
         {
-            // Stops the host but keeps the instance, so a later Start reuses it.
-            _blockPageHost.Stop();
+            // Stops the host but keeps the instance, so a later Start reuses it. Before any host
+            // was made there is nothing to stop.
+            _blockPageHost?.Stop();
         }
 
         private static FirewallResponse OnFirewallCheck(FirewallRequest request)
@@ -131,7 +132,7 @@ namespace BRADAZA.Monitor.Proxy
                 messageInfo.MessageType = MessageType.Response;
                 messageInfo.ProxyNextAction = ProxyNextAction.DropConnection;
                 messageInfo.BodyContentType = "text/html";
-                messageInfo.Headers.Add("Date", DateTimeOffset.UtcNow.ToString());
+                messageInfo.Headers.Add("Date", DateTimeOffset.UtcNow.ToString("r"));
 
                 // A non-empty handler result becomes the UTF-8 body, while null or empty falls
                 // back to the built-in template.

@@ -119,7 +119,8 @@ namespace BRADAZA.Monitor.Proxy
 
         /// <summary>
         /// passPhrase is the session key that was sent inside the encrypted request. Throws
-        /// InvalidCastException if the message is not password-encrypted or holds no literal data.
+        /// InvalidCastException if the message is not password-encrypted or holds no literal data,
+        /// and PgpException if it has no integrity packet or that packet does not match.
         /// Returns the object parsed from the decrypted UTF-8 JSON.
         /// </summary>
         public static ZstpResponseDto Decrypt(byte[] encrypted, char[] passPhrase)
@@ -174,6 +175,13 @@ namespace BRADAZA.Monitor.Proxy
 
                 // Reads the whole literal body into memory before decoding it as UTF-8 text.
                 var dataString = Encoding.UTF8.GetString(Streams.ReadAll(unc));
+
+                // A reply is trusted only when it carries an integrity packet that matches what
+                // was read; Verify reads the rest of the encrypted data to check it.
+                if (!pbe.IsIntegrityProtected() || !pbe.Verify())
+                {
+                    throw new PgpException("Reply failed its integrity check.");
+                }
 
                 return ZstpResponseDto.ToObject(dataString);
             }

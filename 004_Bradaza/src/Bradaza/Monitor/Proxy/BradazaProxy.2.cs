@@ -124,9 +124,9 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 catch (Exception ex)
                 {
-                    _running = false;
-                    // _running is cleared just before this call, so Stop returns at once and the
-                    // parts already started in this attempt are left running.
+                    // Stop releases only a running proxy, so this attempt is marked running for
+                    // Stop to release the parts it has already started.
+                    _running = true;
                     Stop();
                     _logger.Info("[Trace] Bradaza proxy start error, Bradaza proxy not started");
                     _logger.Error(ex, "[Trace] 236 Occur an error when start proxy");
@@ -276,9 +276,10 @@ namespace BRADAZA.Monitor.Proxy
 
                 var wildcardDomain = isDomainName ? hostNameOrIp : PacketUtil.GetWildCardDomainName(hostNameOrIp);
                 zstpResponse = await ProcessZstpRequest(ipPacket.DestinationAddress, tcpPacket.DestinationPort, (int)ipVersion, hostNameOrIp, wildcardDomain);
-                // Packets whose source is the IPv4 block-page proxy port are replies from the
-                // local host, and they are kept out of the traffic statistics.
-                if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort)
+                // Packets whose source is a block-page proxy port are replies from the local
+                // host, and they are kept out of the traffic statistics.
+                if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort
+                    && tcpPacket.SourcePort != BlockRequestHost.V6HttpsProxyPort)
                 {
                     TrafficMonitor.MonitorTrafic(ipPacket, tcpPacket, zstpResponse.Code, zstpResponse.HostnameOrIP);
                 }
@@ -463,15 +464,23 @@ namespace BRADAZA.Monitor.Proxy
 
                             using (var client = new TcpClient())
                             {
-                                // Both timeouts are 1000 ms, so a slow service turns into an
-                                // exception, which the catch below reports as code 400.
+                                // Both timeouts are 1000 ms, and connecting is given the same
+                                // limit, so a slow service turns into an exception, which the
+                                // catch below reports as code 400.
                                 client.SendTimeout = 1000;
                                 client.ReceiveTimeout = 1000;
-                                client.Connect(_zstpAddress, _port);
+                                await client.ConnectAsync(_zstpAddress, _port)
+                                    .WaitAsync(TimeSpan.FromMilliseconds(client.SendTimeout));
                                 var stream = client.GetStream();
                                 stream.Write(buffer, 0, buffer.Length);
-                                byte[] responseBuffer = new byte[1024];
-                                int totalBytesRead = stream.Read(responseBuffer, 0, responseBuffer.Length);
+                                // The 4-byte header is read first, then exactly as many bytes as
+                                // its length field gives, however they are split.
+                                byte[] responseBuffer = new byte[4];
+                                stream.ReadExactly(responseBuffer, 0, 4);
+                                responseBuffer = GlobalUtilities.CombineBytes(responseBuffer,
+                                    new byte[Utilities.GetNumberFromBigByteOrder(GlobalUtilities.CopyByteArray(responseBuffer, 2, 2))]);
+                                stream.ReadExactly(responseBuffer, 4, responseBuffer.Length - 4);
+                                int totalBytesRead = responseBuffer.Length;
 
                                 // A read shorter than 6 bytes cannot hold a header plus a status
                                 // code and is treated as code 400.
@@ -490,9 +499,8 @@ namespace BRADAZA.Monitor.Proxy
                                 else
                                 {
                                     // For a full reply, bytes 2 and 3 hold the body length, and
-                                    // the read must equal length + 4. With a 1024-byte buffer, one
-                                    // read of 104 bytes gives a length of 100 and a 100-byte body
-                                    // to decrypt.
+                                    // the read must equal length + 4. A read of 104 bytes gives a
+                                    // length of 100 and a 100-byte body to decrypt.
                                     int length = Utilities.GetNumberFromBigByteOrder(GlobalUtilities.CopyByteArray(responseBuffer, 2, 2));
                                     var decryptLength = totalBytesRead - 4;
                                     if (totalBytesRead != length + 4)
@@ -642,6 +650,8 @@ namespace BRADAZA.Monitor.Proxy
                 _cacheRequest.AddBlockPageCache(wildCardDomain, zstpResponse);
                 return;
             }
+            // A token failure is not kept, so the domain is asked again once the token is renewed.
+            if (zstpResponse.Code == 403) return;
 
             _cacheRequest.AddWhiteListRealtimeCache(wildCardDomain, 60, zstpResponse.Code);
         }
@@ -676,7 +686,8 @@ namespace BRADAZA.Monitor.Proxy
                     // Cancellation comes first, so in-flight lookups stop before the capture
                     // device is torn down.
                     _cancellationTokenSource.Cancel();
-                    _captureDevice.StopCapture();
+                    // After a failed start the device may not exist yet.
+                    _captureDevice?.StopCapture();
                     BlockRequestHost.Stop();
                     TrafficMonitor.Stop();
                     // The device is nulled here, so the next start creates a new capture instance.

@@ -200,7 +200,9 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 catch (Exception e)
                 {
-                    _running = false;
+                    // Stop releases only a running proxy, so this attempt is marked running for
+                    // Stop to release the monitor, host and device it has already started.
+                    _running = true;
                     Stop();
 
                     _logger.Info($"[Trace] Bradaza proxy start error, Bradaza proxy not started");
@@ -332,9 +334,10 @@ namespace BRADAZA.Monitor.Proxy
             // Zero is treated as a cache miss; any other value is a stored verdict.
             if (zstpStatus > 0)
             {
-                // Packets coming back from the block page host's proxy port are not reported to
+                // Packets coming back from the block page host's proxy ports are not reported to
                 // the traffic monitor.
-                if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort)
+                if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort
+                    && tcpPacket.SourcePort != BlockRequestHost.V6HttpsProxyPort)
                 {
                     this.TrafficMonitor.MonitorTrafic(ipPacket, tcpPacket, zstpStatus, hostNameOrIp);
                 }
@@ -352,7 +355,8 @@ namespace BRADAZA.Monitor.Proxy
                     {
                         var requestStatus = awaiter.GetResult();
 
-                        if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort)
+                        if (tcpPacket.SourcePort != BlockRequestHost.V4HttpsProxyPort
+                            && tcpPacket.SourcePort != BlockRequestHost.V6HttpsProxyPort)
                         {
                             this.TrafficMonitor.MonitorTrafic(ipPacket, tcpPacket, requestStatus, hostNameOrIp);
                         }
@@ -384,7 +388,7 @@ namespace BRADAZA.Monitor.Proxy
             {
                 if (zstpCode == (int)BradazaCode.TOKEN_AUTHENTICATION_FAIL)
                 {
-                    _logger.Info($"[Trace] Token status 403: access token: " + _authHandler.GetAccessTokenValue());
+                    _logger.Info("[Trace] Token status 403");
                 }
 
                 SendPacketDirectly(ipPacket);
@@ -459,22 +463,28 @@ namespace BRADAZA.Monitor.Proxy
                                 // Lingering for 2 seconds lets Close wait that long for unsent
                                 // data before dropping the connection.
                                 client.LingerState = new LingerOption(true, 2);
-                                client.Connect(_zstpAddress, _port);
+                                // Connect ignores the socket timeouts, so it is given the same limit.
+                                await client.ConnectAsync(_zstpAddress, _port)
+                                    .WaitAsync(TimeSpan.FromMilliseconds(client.SendTimeout));
 
                                 using (NetworkStream stream = client.GetStream())
                                 {
                                     stream.Write(sendBytes, 0, sendBytes.Length);
 
-                                    var resultBytes = new byte[1024];
-                                    // The whole response must arrive in this single read of at
-                                    // most 1024 bytes.
-                                    int bytes = stream.Read(resultBytes, 0, resultBytes.Length);
+                                    // The 4-byte header is read first, then exactly as many
+                                    // bytes as its length field gives, however they are split.
+                                    var resultBytes = new byte[4];
+                                    stream.ReadExactly(resultBytes, 0, 4);
+                                    resultBytes = CombineBytes(resultBytes,
+                                        new byte[Core.Helpers.Utilities.GetNumberFromBigByteOrder(CopyByteArray(resultBytes, 2, 2))]);
+                                    stream.ReadExactly(resultBytes, 4, resultBytes.Length - 4);
+                                    int bytes = resultBytes.Length;
 
                                     // The response carries a length field at bytes 2 to 3 and its
                                     // content from byte 4. For example, 6 bytes read gives a bare
                                     // status at bytes 4 to 5. A read of 300 bytes whose length
                                     // field says 296 is decrypted from 296 bytes at offset 4, and
-                                    // any other length field gives 400.
+                                    // a reply shorter than its length field gives 400.
                                     if (bytes < 6)
                                     {
                                         zstpStatus = 400;
@@ -693,8 +703,8 @@ namespace BRADAZA.Monitor.Proxy
 
         /// <summary>
         /// Permitted domains go to the allow cache with 7200 and blocked ones to the block-page
-        /// cache. Any other code, such as a token failure, is cached with the shorter 60, so it is
-        /// asked again sooner.
+        /// cache. Any other code is cached with the shorter 60, so it is asked again sooner; a token
+        /// failure is not cached, so the next packet asks again once the token is renewed.
         /// </summary>
         private void SaveCacheBaList(ZstpResponseDto zstpResponse, string wildCardDomain)
         {
@@ -707,7 +717,7 @@ namespace BRADAZA.Monitor.Proxy
             {
                 _cacheRequest.AddBlockPageCache(wildCardDomain, zstpResponse);
             }
-            else
+            else if (zstpResponse.Code != (int)BradazaCode.TOKEN_AUTHENTICATION_FAIL)
             {
                 _cacheRequest.AddWhiteListRealtimeCache(wildCardDomain, 60u);
             }
@@ -750,7 +760,8 @@ namespace BRADAZA.Monitor.Proxy
                     // Cancelling first makes request tasks that have not yet connected fail fast
                     // with status 400 before capture is torn down.
                     _cancellationTokenSource.Cancel();
-                    _captureDevice.StopCapture();
+                    // After a failed start the device may not exist yet.
+                    _captureDevice?.StopCapture();
 
                     BlockRequestHost.Stop();
 

@@ -150,6 +150,11 @@ public class TrafficMonitor
 
     internal int _sessionCountDatabase = 0;
 
+    /// <summary>
+    /// Raised by each Start; a background loop started before it ends.
+    /// </summary>
+    private int _runId;
+
     public TrafficMonitor(BRADAZA.Monitor.SysLogHelper.SessionPushLog sessionPushLog)
     {
         _sessionPushLog = sessionPushLog;
@@ -210,13 +215,13 @@ public class TrafficMonitor
         // a tracking entry.
         if (isSync && !isAck)
         {
+            //Increase by day, first, as a new day resets this run's count
+            IncreaseSessionByDay();
+
             Interlocked.Increment(ref _lastSessionNumber);
             // The reported total is this run's count plus the seven-day count loaded from the
             // database.
             _sessionIncreaseFnc?.Invoke(_lastSessionNumber + _sessionCountDatabase);
-
-            //Increase by day
-            IncreaseSessionByDay();
         }
 
 
@@ -243,12 +248,13 @@ public class TrafficMonitor
     public void Start()
     {
         _disposed = false;
+        _runId++;
         RegisterJobSaveSession();
     }
 
     /// <summary>
-    /// The order matters: today's count is loaded from the database before packet processing
-    /// starts, so the later increments build on it.
+    /// The order matters: today's count and the seven-day base are loaded from the database
+    /// before packet processing starts, so the later increments build on them.
     /// </summary>
     public void RegisterJobSaveSession()
     {
@@ -280,10 +286,11 @@ public class TrafficMonitor
     private async Task MonitorTraficTask()
     {
         var packets = new List<PacketQueueItem>();
+        var runId = _runId;
 
         try
         {
-            while (!_disposed)
+            while (!_disposed && runId == _runId)
             {
                 if (_disposed)
                     return;
@@ -306,8 +313,10 @@ public class TrafficMonitor
 
                 if (packets.Count > 0)
                 {
-                    // This wakes any producer blocked on backpressure.
+                    // The first release runs the loop once more; the second wakes any producer
+                    // blocked on backpressure.
                     _packetSenderSemaphore.Release();
+                    _packetSentEvent.Release();
                     foreach (var packet in packets)
                     {
                         await WriteTraficLog(packet);
@@ -379,8 +388,8 @@ public class TrafficMonitor
     }
 
     /// <summary>
-    /// Runs every 10 s. It saves today's count and flushes completed sessions to file under the
-    /// same lock the writer uses.
+    /// Runs every 10 s. It saves today's count, closes sessions idle past the timeout and flushes
+    /// completed sessions to file under the same lock the writer uses.
     /// </summary>
     private void OnSaveSessionLog(Object source, ElapsedEventArgs e)
     {
@@ -391,6 +400,25 @@ public class TrafficMonitor
             if (_sessionDayDictionary.TryGetValue(dayNow, out var number))
             {
                 SqlProvider.UpdateScanSession(number);
+            }
+
+            // A session whose endpoint sees no further packet is closed here, taking the
+            // semaphore and then the lock in the same order as WriteTraficLog.
+            _tunnelZstpLockTask.Wait();
+            try
+            {
+                lock (_lockSessionCompleted)
+                {
+                    foreach (var item in _sessions.Where(x => FastDateTime.Now - x.Value.AccessTime >= _sessionTimeOut))
+                    {
+                        _sessionComplete.Add(item.Value);
+                        _sessions.TryRemove(item.Key, out _);
+                    }
+                }
+            }
+            finally
+            {
+                _tunnelZstpLockTask.Release();
             }
 
             lock (_lockSessionCompleted)
@@ -409,14 +437,14 @@ public class TrafficMonitor
     }
 
     /// <summary>
-    /// The first call on a new day creates that day's entry, reloads the seven-day base and resets
-    /// the per-run counter. The init call overwrites the count with the database value instead of
-    /// incrementing it.
+    /// The first call on a new day, and the init call, create that day's entry, reload the
+    /// seven-day base and reset the per-run counter. The init call overwrites the count with the
+    /// database value instead of incrementing it.
     /// </summary>
     private void IncreaseSessionByDay(int localData = 0, bool isInit = false)
     {
         var dayNow = System.DateTime.Now.ToString(AppConsts.DATE_FORMAT);
-        if (_sessionDayDictionary.ContainsKey(dayNow) == false)
+        if (_sessionDayDictionary.ContainsKey(dayNow) == false || isInit)
         {
             _sessionDayDictionary.TryAdd(dayNow, localData);
             _sessionCountDatabase = SqlProvider.GetSessionScanLocal7Day();
@@ -436,8 +464,10 @@ public class TrafficMonitor
 
     public void Stop()
     {
-        // The background loop sees this flag only between batches, or on its next wake-up.
+        // The background loop sees this flag only between batches, or on its next wake-up,
+        // which the release below brings about.
         _disposed = true;
+        _packetSenderSemaphore.Release();
 
         if (_appJobs != null && _appJobs.Any())
         {

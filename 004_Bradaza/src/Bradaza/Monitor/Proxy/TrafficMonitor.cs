@@ -3,9 +3,9 @@
  * counts. MonitorTrafic is the producer: it records each packet as a PacketQueueItem on a bounded
  * queue and wakes the consumer through a semaphore. MonitorTraficTask, started by Start, drains
  * the queue in batches and passes each packet to WriteTraficLog, which extends, closes or opens a
- * session. A session that has been idle past the timeout is moved to the completed list only when
- * its next packet arrives. A 10-second timer writes that list to file and stores the day's count,
- * and a 5-minute timer triggers the upload.
+ * session. A session that has been idle past the timeout is moved to the completed list when its
+ * next packet arrives or by a 10-second timer, which writes that list to file and stores the day's
+ * count, and a 5-minute timer triggers the upload.
  */
 using BRADAZA.Core.Consts;
 using BRADAZA.Core.Dtos;
@@ -65,8 +65,8 @@ namespace BRADAZA.Monitor.Proxy
         private Action<int> _sessionIncreaseFnc;
         private List<System.Timers.Timer> _appJobs;
         /// <summary>
-        /// _lastSessionNumber counts new sessions since the last day change and
-        /// _sessionCountDatabase holds the stored 7-day count, and their sum is what the count
+        /// _lastSessionNumber counts new sessions since the 7-day count was last loaded and
+        /// _sessionCountDatabase holds that stored 7-day count, and their sum is what the count
         /// callback receives.
         /// </summary>
         private int _lastSessionNumber = 0;
@@ -103,6 +103,10 @@ namespace BRADAZA.Monitor.Proxy
         /// </summary>
         private readonly TimeSpan _cleanProccessCacheTimeOut = TimeSpan.FromSeconds(30);
         private DateTime _lastCleanupTime = FastDateTime.Now;
+        /// <summary>
+        /// Raised by each Start; a consumer loop started before it ends.
+        /// </summary>
+        private int _runId;
 
         public TrafficMonitor(SessionPushLog sessionPushLog, BradazaProxy client)
         {
@@ -178,13 +182,13 @@ namespace BRADAZA.Monitor.Proxy
         {
             if (isSync && !isAck)
             {
+                // On the first call for a new date, this also reloads the stored 7-day count and
+                // resets _lastSessionNumber to 0, before this session is counted.
+                IncreaseSessionByDay();
                 Interlocked.Increment(ref _lastSessionNumber);
                 // For example, a stored 7-day count of 5 plus the third new session since the last
                 // reset reports 8.
                 _sessionIncreaseFnc?.Invoke(_lastSessionNumber + _sessionCountDatabase);
-                // On the first call for a new date, this also reloads the stored 7-day count and
-                // resets _lastSessionNumber to 0.
-                IncreaseSessionByDay();
             }
 
             CleanUp();
@@ -296,18 +300,20 @@ namespace BRADAZA.Monitor.Proxy
         }
 
         /// <summary>
-        /// Each call starts its own consumer loop and its own pair of timers.
+        /// Each call starts its own consumer loop, which replaces any earlier one, and its own
+        /// pair of timers.
         /// </summary>
         public void Start()
         {
             _disposed = false;
+            _runId++;
             RegisterJobSaveSession();
         }
 
         public void RegisterJobSaveSession()
         {
-            // Today's stored count is loaded and set as today's value, so counting resumes from
-            // the saved number instead of from 0.
+            // Today's stored count is loaded and set as today's value, and the stored 7-day count
+            // is reloaded, so counting resumes from the saved numbers instead of from 0.
             var sessionCurrentDay = SqlProvider.GetScanSessionCurrentDay();
             IncreaseSessionByDay(sessionCurrentDay, true);
 
@@ -346,9 +352,10 @@ namespace BRADAZA.Monitor.Proxy
         private async Task MonitorTraficTask()
         {
             List<PacketQueueItem> packets = new List<PacketQueueItem>();
+            var runId = _runId;
             try
             {
-                while (!_disposed)
+                while (!_disposed && runId == _runId)
                 {
                     if (_disposed)
                     {
@@ -378,6 +385,8 @@ namespace BRADAZA.Monitor.Proxy
                     if (packets.Count > 0)
                     {
                         _packetSenderSemaphore.Release();
+                        // Wakes producers held back while the queue was full.
+                        _packetSentEvent.Release();
 
                         foreach (var packet in packets)
                         {
@@ -457,9 +466,10 @@ namespace BRADAZA.Monitor.Proxy
         }
 
         /// <summary>
-        /// Stores today's count, then writes and empties the completed list under its lock, so
-        /// sessions closed during the write wait for the next tick. If writing throws, the list is
-        /// not cleared and the same sessions are written again 10 seconds later.
+        /// Stores today's count, closes sessions idle past the timeout, then writes and empties the
+        /// completed list under its lock, so sessions closed during the write wait for the next
+        /// tick. If writing throws, the list is not cleared and the same sessions are written again
+        /// 10 seconds later.
         /// </summary>
         private void OnSaveSessionLog(Object source, ElapsedEventArgs e)
         {
@@ -471,6 +481,25 @@ namespace BRADAZA.Monitor.Proxy
                 if (_sessionDayDictionary.TryGetValue(currentDay, out int scanNumber))
                 {
                     SqlProvider.UpdateScanSession(scanNumber);
+                }
+
+                // A session whose endpoint sees no further packet is closed here, taking the
+                // semaphore and then the lock in the same order as WriteTraficLog.
+                _tunnelZstpLockTask.Wait();
+                try
+                {
+                    lock (_lockSessionCompleted)
+                    {
+                        foreach (var item in _sessions.Where(x => FastDateTime.Now - x.Value.AccessTime >= _sessionTimeOut))
+                        {
+                            _sessionComplete.Add(item.Value);
+                            _sessions.TryRemove(item.Key, out var _);
+                        }
+                    }
+                }
+                finally
+                {
+                    _tunnelZstpLockTask.Release();
                 }
 
                 lock (_lockSessionCompleted)
@@ -490,15 +519,15 @@ namespace BRADAZA.Monitor.Proxy
         }
 
         /// <summary>
-        /// When the current date is not yet in the dictionary, adds it with localData, reloads the
-        /// 7-day stored count and resets _lastSessionNumber. It then either adds one (normal calls)
-        /// or overwrites the day with localData (isInit). For example, an init with 12 sets today
-        /// to 12, and three counted sessions later it reads 15.
+        /// When the current date is not yet in the dictionary, or on the initial load, adds it with
+        /// localData, reloads the 7-day stored count and resets _lastSessionNumber. It then either
+        /// adds one (normal calls) or overwrites the day with localData (isInit). For example, an
+        /// init with 12 sets today to 12, and three counted sessions later it reads 15.
         /// </summary>
         private void IncreaseSessionByDay(int localData = 0, bool isInit = false)
         {
             var currentDay = DateTime.Now.ToString(AppConsts.DATE_FORMAT); ;
-            if (!_sessionDayDictionary.ContainsKey(currentDay))
+            if (!_sessionDayDictionary.ContainsKey(currentDay) || isInit)
             {
                 _sessionDayDictionary.TryAdd(currentDay, localData);
                 _sessionCountDatabase = SqlProvider.GetSessionScanLocal7Day();
@@ -516,12 +545,13 @@ namespace BRADAZA.Monitor.Proxy
         }
 
         /// <summary>
-        /// Sets the flag the consumer loop checks and disposes the timers; open sessions and the
-        /// completed list are left as they are and are not saved here.
+        /// Sets the flag the consumer loop checks, wakes the loop so that it ends, and disposes the
+        /// timers; open sessions and the completed list are left as they are and are not saved here.
         /// </summary>
         public void Stop()
         {
             _disposed = true;
+            _packetSenderSemaphore.Release();
             if (_appJobs != null && _appJobs.Any())
             {
                 foreach (var job in _appJobs)
