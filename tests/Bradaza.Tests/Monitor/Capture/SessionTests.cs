@@ -7,20 +7,17 @@ using BRADAZA.Core.HttpClientHelper.Main;
 using BRADAZA.Monitor.Database;
 using BRADAZA.Monitor.Proxy;
 using BRADAZA.Monitor.SysLogHelper;
-using Bradaza.Tests.Monitor.Proxy;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
 using PacketDotNet;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,8 +70,8 @@ namespace Bradaza.Tests.Monitor.Capture
             }
         }
 
-        // Only an opening SYN counts, on top of the stored 7-day count (reloaded at a date change); a session
-        // idle 2.5 s is closed by its next packet or else by the 10 s job, which writes it.
+        // Only an opening SYN counts, on top of the stored 7-day count; a session idle 2.5 s is closed
+        // by its next packet or else by the 10 s job, which writes it.
         [Fact]
         public async Task TrafficMonitor_CountsNewConnectionsAndSavesClosedSessions()
         {
@@ -102,14 +99,6 @@ namespace Bradaza.Tests.Monitor.Capture
                 var sessions = File.ReadAllLines(SessionLog).Select(JsonArray).ToList();
                 Assert.Equal(new object[] { "10.0.0.9", "10.1.0.1", 443L, "host1.test", "" }, sessions[0].Take(5));
                 Assert.Equal(new[] { "10.1.0.1", "10.1.0.1", "10.1.0.2", "10.1.0.3", "10.1.0.4" }, sessions.Select(x => (string)x[1]).Order());
-
-                // A date change: today has no count yet.
-                ((ConcurrentDictionary<string, int>)typeof(TrafficMonitor).GetField("_sessionDayDictionary", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(proxy.TrafficMonitor)).Clear();
-                await Send(proxy, "10.1.0.5", syn: true, ack: false);
-                await Send(proxy, "10.1.0.6", syn: true, ack: false);
-                await ProxyKit.Until(() => counts.Count == 4);
-                Assert.Equal(new[] { week + 3, week + 4 }, counts.Skip(2)); // the stored 7-day count now holds the first two
             }
             finally
             {

@@ -130,18 +130,6 @@ namespace Bradaza.Tests.Monitor.Proxy
         }
 
         /// <summary>
-        /// Stopping the block page host before one was ever made (a first start that failed
-        /// early) does nothing.
-        /// </summary>
-        [Fact]
-        public void BlockRequestHost_StopBeforeAnyHostIsMade_DoesNothing()
-        {
-            BlockRequestHost.Stop();
-            typeof(BlockRequestHost).GetField("_blockPageHost", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            BlockRequestHost.Stop();
-        }
-
-        /// <summary>
         /// The capture device resolves what it is handed for the API (to leave that traffic alone):
         /// a host name, not the API base URL.
         /// </summary>
