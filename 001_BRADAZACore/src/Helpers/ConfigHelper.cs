@@ -145,6 +145,7 @@ namespace BRADAZA.Core.Helpers
         {
             lock (_fileLock)
             {
+                Directory.CreateDirectory(GlobalUtilities.GetAppDataPath());
                 File.Delete(Path.Combine(GlobalUtilities.GetAppDataPath(), LOGIN_FILE));
             }
         }
