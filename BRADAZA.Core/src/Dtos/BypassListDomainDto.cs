@@ -55,10 +55,10 @@ namespace BRADAZA.Core.Dtos
         /// Mapped to the JSON key "ip-CIDR", with that exact casing.
         /// </summary>
         [JsonProperty("ip-CIDR")]
-        public List<string> IpCrdr { get; set; }
+        public List<string> IpCidr { get; set; }
 
         /// <summary>
-        /// Only Domain, DomainSuffix and Ip start as empty lists; DomainKeyword and IpCrdr stay
+        /// Only Domain, DomainSuffix and Ip start as empty lists; DomainKeyword and IpCidr stay
         /// null unless the JSON supplies them.
         /// </summary>
         public BaRuleObject()

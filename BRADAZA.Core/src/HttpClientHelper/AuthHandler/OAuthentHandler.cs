@@ -80,7 +80,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
         /// </summary>
         public async Task<string> GetBradazaToken(string authentCode, string mode)
         {
-            var invalidTokenMsg = TokenEventArgs.TokenInvalid;
+            var resultMsg = TokenEventArgs.TokenInvalid;
             string[] limitDeviceStatusV2 = new[] {
                                 BradazaResponseCodeV2.LimitMaxDevice,
                                 BradazaResponseCodeV2.LimitMaxDevice2,
@@ -100,7 +100,7 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
                     UserSessionInfo.Mode = mode;
                     UserSessionInfo.Node_UUID = tokenInfo.Node_UUID;
                     SaveNewTokenInfo(tokenInfo.AccessToken, tokenInfo.RefreshToken);
-                    invalidTokenMsg = TokenEventArgs.TokenValid;
+                    resultMsg = TokenEventArgs.TokenValid;
                     // A PaymentRequired code still counts as a successful login and keeps the
                     // tokens; only a notification is raised.
                     if (tokenInfo.CodeV2 == BradazaResponseCodeV2.PaymentRequired)
@@ -114,20 +114,20 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
                     //in case devices exceed max devices count
                     if (limitDeviceStatusV2.Contains(tokenInfo.CodeV2))
                     {
-                        invalidTokenMsg = TokenEventArgs.LimitDevices;
+                        resultMsg = TokenEventArgs.LimitDevices;
                     }
                     else
                     {
-                        invalidTokenMsg = TokenEventArgs.TokenInvalid; 
+                        resultMsg = TokenEventArgs.TokenInvalid; 
                     }
                 }
             }
             catch (Exception e)
             {
                 logger.Error(e, "[OAuthentHandler] Get Bradaza OAuth token occur an exception");
-                invalidTokenMsg = TokenEventArgs.TokenException;
+                resultMsg = TokenEventArgs.TokenException;
             }
-            return invalidTokenMsg;
+            return resultMsg;
         }
 
         /// <summary>
