@@ -34,8 +34,7 @@ namespace BRADAZA.Core.Dtos
 
             // DateTime.Now is read separately here and above, so a run crossing midnight can mix
             // two days.
-            var today = DateTime.Now;
-            var hourNow = today.Hour;
+            var hourNow = DateTime.Now.Hour;
             // For today only hours already reached are added; at 09:30 with points 0, 8 and 16,
             // the 0 and 8 points are added.
             foreach (var timePoint in AppConsts.THREAT_CHART_TIME_POINT)

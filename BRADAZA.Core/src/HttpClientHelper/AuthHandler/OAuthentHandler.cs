@@ -320,13 +320,10 @@ namespace BRADAZA.Core.HttpClientHelper.AuthHandler
         /// </summary>
         public string GetAccessTokenValue()
         {
-            var result = string.Empty;
             lock (_accessTokenLock)
             {
-                result = AccessToken;
+                return AccessToken;
             }
-
-            return result;
         }
 
         /// <summary>
