@@ -44,7 +44,7 @@ namespace BRADAZA.Core.Dtos.ZstpDtos
 
         public ZstpResponseDto()
         {
-            Code = 204;
+            Code = (int)ZSTPResponseCodeEnum.Direct;
             RealtimeWhiteList = new List<string>();
         }
 
