@@ -130,13 +130,13 @@ namespace BRADAZA.SetupDependences
 
                 // Both rules share the name Bradaza, differ only in direction and cover the public,
                 // domain and private profiles.
-                IFirewallRule TCPInBouchRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
-                TCPInBouchRule.Direction = FirewallDirection.Inbound;
-                FirewallManager.Instance.Rules.Add(TCPInBouchRule);
+                IFirewallRule inboundRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
+                inboundRule.Direction = FirewallDirection.Inbound;
+                FirewallManager.Instance.Rules.Add(inboundRule);
 
-                IFirewallRule TCPOutBouchRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
-                TCPOutBouchRule.Direction = FirewallDirection.Outbound;
-                FirewallManager.Instance.Rules.Add(TCPOutBouchRule);
+                IFirewallRule outboundRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
+                outboundRule.Direction = FirewallDirection.Outbound;
+                FirewallManager.Instance.Rules.Add(outboundRule);
             }
             catch (Exception ex)
             {
