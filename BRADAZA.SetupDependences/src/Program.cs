@@ -237,11 +237,11 @@ namespace BRADAZA.SetupDependences
                 // IntPtr.Size reflects this process, not the operating system. A size of 8 selects
                 // x64 and 4 selects x86.
                 string windivertArch = IntPtr.Size == 8 ? "x64" : "x86";
-                string windivertPromiscFolder = Path.Combine(WinDivertRootFolder, windivertArch);
+                string windivertArchFolder = Path.Combine(WinDivertRootFolder, windivertArch);
                 // Only WinDivert.dll in the folder for this process's bitness is checked. On .NET
                 // Framework, ExtractToDirectory does not overwrite, so if other extracted files
                 // already exist it throws and the catch below logs it.
-                if (!File.Exists(windivertPromiscFolder + "/WinDivert.dll"))
+                if (!File.Exists(windivertArchFolder + "/WinDivert.dll"))
                 {
                     using (MemoryStream zipStream = new MemoryStream(Resource.WinDivertLib))
                     {
@@ -257,9 +257,9 @@ namespace BRADAZA.SetupDependences
                 // SetEnvironmentVariable without a target changes PATH only for this process and
                 // the processes it starts, and nothing is written to the user or machine
                 // environment.
-                if (path.IndexOf(windivertPromiscFolder + ";", StringComparison.Ordinal) == -1)
+                if (path.IndexOf(windivertArchFolder + ";", StringComparison.Ordinal) == -1)
                 {
-                    Environment.SetEnvironmentVariable("PATH", windivertPromiscFolder + ";" + path);
+                    Environment.SetEnvironmentVariable("PATH", windivertArchFolder + ";" + path);
                 }
             }
             catch (Exception ex)
