@@ -22,7 +22,7 @@ namespace BRADAZA.SetupDependences
     class Program
     {
         static readonly string subKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-        static readonly string key = "Ixtanix Bradaza";
+        static readonly string runValueName = "Ixtanix Bradaza";
         static readonly string AutoUpdateSchedultTask = "Bradaza auto upgrade task";
         static readonly string UpdateCleanTask = "Bradaza upgrade cleanup";
 
@@ -440,7 +440,7 @@ namespace BRADAZA.SetupDependences
                 // false.
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(subKey, true))
                 {
-                    rk.DeleteValue(key, throwOnMissingValue: false);
+                    rk.DeleteValue(runValueName, throwOnMissingValue: false);
                     rk.Flush();
                 }
             }
