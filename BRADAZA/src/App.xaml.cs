@@ -175,14 +175,14 @@ namespace BRADAZA
             mainWin.Topmost = true;
             // True only when started with "--no-startup-window". The view model receives the same
             // flag.
-            var isStarted = PreAppStarted(mainWin);
-            mainWin.DataContext = new MainWindowsViewModel(isStarted);
+            var isFromStartUp = PreAppStarted(mainWin);
+            mainWin.DataContext = new MainWindowsViewModel(isFromStartUp);
             mainWin.ShowInTaskbar = false;
 
             // With that flag and a stored login, the window is shown and then hidden at once. Show
             // creates the native handle, so SourceInitialized fires and the move-blocking hook is
             // installed while only the tray icon stays visible.
-            if (isStarted)
+            if (isFromStartUp)
             {
                 System.Threading.Thread.Sleep(1000);
                 if (ConfigHelper.GetStoreLoginInfo() == null) //pre-login ==> not exist current user

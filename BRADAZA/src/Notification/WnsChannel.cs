@@ -87,13 +87,13 @@ namespace BRADAZA.Notification
         }
 
         /// <summary>
-        /// Writes the message only when the environment string is one of the entries in SKIP_ENVS.
+        /// Writes the message only when the environment string is one of the entries in BETA_ENVS.
         /// </summary>
         private static void EnvLog(string message)
         {
             var ADMIN_SERVER_ENV = "prod";
-            var SKIP_ENVS = new[] { "beta", "alpha" };
-            if (SKIP_ENVS.Contains(ADMIN_SERVER_ENV))
+            var BETA_ENVS = new[] { "beta", "alpha" };
+            if (BETA_ENVS.Contains(ADMIN_SERVER_ENV))
             {
                 logger.Info("[Trace][WNS] " + message);
             }

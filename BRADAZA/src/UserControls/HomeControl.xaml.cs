@@ -498,8 +498,8 @@ namespace BRADAZA.UserControls
             timer.Elapsed += async (object source, ElapsedEventArgs e) =>
             {
                 var currentTime = Utilities.GetThreatTime();
-                var isContainInDb = _threatDetectCache.EventTrendChart.Any(x => x.DateTime.Date == currentTime.Date && x.DateTime.Hour == currentTime.Hour);
-                if (!isContainInDb)
+                var hasCurrentBucket = _threatDetectCache.EventTrendChart.Any(x => x.DateTime.Date == currentTime.Date && x.DateTime.Hour == currentTime.Hour);
+                if (!hasCurrentBucket)
                 {
                     logger.Info("[Threat chart] 553: create new chart point(every 0, 8, 16h) to caculate threat count:");
                     await ReInitThreatChart();
