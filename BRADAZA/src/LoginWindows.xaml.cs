@@ -59,7 +59,7 @@ namespace BRADAZA
         }
 
         // Configure the source on initialization
-        private void Window1_SourceInitialized(object sender, EventArgs e)
+        private void Window_SourceInitialized(object sender, EventArgs e)
         {
             // A hook can only be added once the HWND exists, which is why this runs from
             // SourceInitialized rather than from the constructor.
@@ -77,7 +77,7 @@ namespace BRADAZA
             // GetRequiredService throws if no IOAuthentHandler is registered with the host.
             this._authentHandler = App.AppHost.Services.GetRequiredService<IOAuthentHandler>();
             // Setup interception of WM_SYSCOMMAND
-            SourceInitialized += Window1_SourceInitialized;
+            SourceInitialized += Window_SourceInitialized;
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace BRADAZA
             // created.
             _oauthHandler = App.AppHost.Services.GetService<IOAuthentHandler>();
             TrayPopup.PreviewTrayPopupOpen += TrayPopup_PreviewTrayPopupOpen;
-            this.SourceInitialized += Window1_SourceInitialized;
+            this.SourceInitialized += Window_SourceInitialized;
             // Each time the window becomes visible, OnWindowOpen listeners (the home page) re-check
             // the token and licence. Queued, not run inside Show: the token-invalid handler shows
             // this window while it holds its lock, and the re-check can raise that event again.
@@ -104,7 +104,7 @@ namespace BRADAZA
             }
             return IntPtr.Zero;
         }
-        private void Window1_SourceInitialized(object sender, EventArgs e)
+        private void Window_SourceInitialized(object sender, EventArgs e)
         {
             // The hook needs the native handle, which exists only once SourceInitialized fires.
             // This is why App shows the window before hiding it.

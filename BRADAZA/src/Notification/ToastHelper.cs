@@ -119,10 +119,10 @@ namespace BRADAZA.Notification
         {
             try
             {
-                var st = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
+                var fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
                 var toastContentBuilder = new ToastContentBuilder();
                 {
-                    toastContentBuilder.AddText("The application has been updated to version " + st, null, null, null, null, null, null);
+                    toastContentBuilder.AddText("The application has been updated to version " + fileVersion, null, null, null, null, null, null);
                 }
                 toastContentBuilder.Show();
             }

@@ -125,9 +125,9 @@ namespace BRADAZA.UserControls
             };
             // Built from the DTO's default buckets before any database data is loaded.
             // InitThreatChartData later replaces the points.
-            var listA = _threatDetectCache.EventTrendChart
+            var trendPoints = _threatDetectCache.EventTrendChart
                 .Select((value, index) => new ObservablePoint { X = index, Y = value.Value });
-            ThreatSeries = new ChartValues<ObservablePoint>(listA);
+            ThreatSeries = new ChartValues<ObservablePoint>(trendPoints);
             DataMapper = new CartesianMapper<ObservablePoint>().X(point => point.X).Y(point => point.Y);
             InitializeComponent();
 
@@ -653,10 +653,10 @@ namespace BRADAZA.UserControls
                         // index. Otherwise only the last point's Y is copied from the last bucket.
                         if (isInit)
                         {
-                            var listA = _threatDetectCache.EventTrendChart
+                            var trendPoints = _threatDetectCache.EventTrendChart
                                 .Select((value, index) => new ObservablePoint { X = index, Y = value.Value });
                             ThreatSeries.Clear();
-                            foreach (var chartPoint in listA)
+                            foreach (var chartPoint in trendPoints)
                             {
                                 ThreatSeries.Add(chartPoint);
                             }
