@@ -281,8 +281,7 @@ namespace BRADAZA
         {
             // ParseQueryString decodes percent-encoding. If the key appears more than once, Get
             // joins the values with commas.
-            string queryParam = HttpUtility.ParseQueryString(uri.Query).Get(key);
-            return queryParam;
+            return HttpUtility.ParseQueryString(uri.Query).Get(key);
         }
 
         private async Task ClearBrowerDataAsync()
