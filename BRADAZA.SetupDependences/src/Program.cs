@@ -22,7 +22,7 @@ namespace BRADAZA.SetupDependences
     class Program
     {
         static readonly string subKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
-        static readonly string key = "Ixtanix Bradaza";
+        static readonly string runValueName = "Ixtanix Bradaza";
         static readonly string AutoUpdateSchedultTask = "Bradaza auto upgrade task";
         static readonly string UpdateCleanTask = "Bradaza upgrade cleanup";
 
@@ -130,13 +130,13 @@ namespace BRADAZA.SetupDependences
 
                 // Both rules share the name Bradaza, differ only in direction and cover the public,
                 // domain and private profiles.
-                IFirewallRule TCPInBouchRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
-                TCPInBouchRule.Direction = FirewallDirection.Inbound;
-                FirewallManager.Instance.Rules.Add(TCPInBouchRule);
+                IFirewallRule inboundRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
+                inboundRule.Direction = FirewallDirection.Inbound;
+                FirewallManager.Instance.Rules.Add(inboundRule);
 
-                IFirewallRule TCPOutBouchRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
-                TCPOutBouchRule.Direction = FirewallDirection.Outbound;
-                FirewallManager.Instance.Rules.Add(TCPOutBouchRule);
+                IFirewallRule outboundRule = FirewallManager.Instance.CreateApplicationRule(FirewallProfiles.Public | FirewallProfiles.Domain | FirewallProfiles.Private, "Bradaza", FirewallAction.Allow, applicationFileName);
+                outboundRule.Direction = FirewallDirection.Outbound;
+                FirewallManager.Instance.Rules.Add(outboundRule);
             }
             catch (Exception ex)
             {
@@ -237,11 +237,11 @@ namespace BRADAZA.SetupDependences
                 // IntPtr.Size reflects this process, not the operating system. A size of 8 selects
                 // x64 and 4 selects x86.
                 string windivertArch = IntPtr.Size == 8 ? "x64" : "x86";
-                string windivertPromiscFolder = Path.Combine(WinDivertRootFolder, windivertArch);
+                string windivertArchFolder = Path.Combine(WinDivertRootFolder, windivertArch);
                 // Only WinDivert.dll in the folder for this process's bitness is checked. On .NET
                 // Framework, ExtractToDirectory does not overwrite, so if other extracted files
                 // already exist it throws and the catch below logs it.
-                if (!File.Exists(windivertPromiscFolder + "/WinDivert.dll"))
+                if (!File.Exists(windivertArchFolder + "/WinDivert.dll"))
                 {
                     using (MemoryStream zipStream = new MemoryStream(Resource.WinDivertLib))
                     {
@@ -257,9 +257,9 @@ namespace BRADAZA.SetupDependences
                 // SetEnvironmentVariable without a target changes PATH only for this process and
                 // the processes it starts, and nothing is written to the user or machine
                 // environment.
-                if (path.IndexOf(windivertPromiscFolder + ";", StringComparison.Ordinal) == -1)
+                if (path.IndexOf(windivertArchFolder + ";", StringComparison.Ordinal) == -1)
                 {
-                    Environment.SetEnvironmentVariable("PATH", windivertPromiscFolder + ";" + path);
+                    Environment.SetEnvironmentVariable("PATH", windivertArchFolder + ";" + path);
                 }
             }
             catch (Exception ex)
@@ -440,7 +440,7 @@ namespace BRADAZA.SetupDependences
                 // false.
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(subKey, true))
                 {
-                    rk.DeleteValue(key, throwOnMissingValue: false);
+                    rk.DeleteValue(runValueName, throwOnMissingValue: false);
                     rk.Flush();
                 }
             }

@@ -125,9 +125,9 @@ namespace BRADAZA.UserControls
             };
             // Built from the DTO's default buckets before any database data is loaded.
             // InitThreatChartData later replaces the points.
-            var listA = _threatDetectCache.EventTrendChart
+            var trendPoints = _threatDetectCache.EventTrendChart
                 .Select((value, index) => new ObservablePoint { X = index, Y = value.Value });
-            ThreatSeries = new ChartValues<ObservablePoint>(listA);
+            ThreatSeries = new ChartValues<ObservablePoint>(trendPoints);
             DataMapper = new CartesianMapper<ObservablePoint>().X(point => point.X).Y(point => point.Y);
             InitializeComponent();
 
@@ -498,8 +498,8 @@ namespace BRADAZA.UserControls
             timer.Elapsed += async (object source, ElapsedEventArgs e) =>
             {
                 var currentTime = Utilities.GetThreatTime();
-                var isContainInDb = _threatDetectCache.EventTrendChart.Any(x => x.DateTime.Date == currentTime.Date && x.DateTime.Hour == currentTime.Hour);
-                if (!isContainInDb)
+                var hasCurrentBucket = _threatDetectCache.EventTrendChart.Any(x => x.DateTime.Date == currentTime.Date && x.DateTime.Hour == currentTime.Hour);
+                if (!hasCurrentBucket)
                 {
                     logger.Info("[Threat chart] 553: create new chart point(every 0, 8, 16h) to caculate threat count:");
                     await ReInitThreatChart();
@@ -653,10 +653,10 @@ namespace BRADAZA.UserControls
                         // index. Otherwise only the last point's Y is copied from the last bucket.
                         if (isInit)
                         {
-                            var listA = _threatDetectCache.EventTrendChart
+                            var trendPoints = _threatDetectCache.EventTrendChart
                                 .Select((value, index) => new ObservablePoint { X = index, Y = value.Value });
                             ThreatSeries.Clear();
-                            foreach (var chartPoint in listA)
+                            foreach (var chartPoint in trendPoints)
                             {
                                 ThreatSeries.Add(chartPoint);
                             }
