@@ -22,7 +22,7 @@ namespace BRADAZA.Core.Helpers
         /// <summary>
         /// Returned by GetCurrentPackageFullName when the process has no package identity.
         /// </summary>
-        private const int APPMODEL_ERROR_NO_PACKAGE = 15700;
+        public const int APPMODEL_ERROR_NO_PACKAGE = 15700;
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int GetCurrentPackageFullName(ref int packageFullNameLength, StringBuilder packageFullName);

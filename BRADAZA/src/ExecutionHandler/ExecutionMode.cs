@@ -14,7 +14,7 @@ namespace BRADAZA.ExecutionHandler
             {
                 return false;
             }
-            return Utilities.GetCurrentPackageFullName() != 15700;
+            return Utilities.GetCurrentPackageFullName() != Utilities.APPMODEL_ERROR_NO_PACKAGE;
         }
 
         private static bool isWindows7OrLower()
