@@ -8,7 +8,6 @@
 using BRADAZA.Core.Dtos.Authent;
 using BRADAZA.Core.Helpers;
 using BRADAZA.Monitor.Proxy;
-using Bradaza;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Newtonsoft.Json;

@@ -8,7 +8,6 @@
 using BRADAZA.Consts;
 using BRADAZA.EventHandling;
 using BRADAZA.ViewModels;
-using Bradaza;
 using BRADAZA.Core.Consts;
 using BRADAZA.Core.Dtos;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,6 +1,5 @@
-using Bradaza.Monitor.Common;
-using Bradaza.Monitor.Dns;
 using BRADAZA.Monitor.Common;
+using BRADAZA.Monitor.Dns;
 using BRADAZA.Monitor.Proxy;
 using BRADAZA.Monitor.SNI;
 using DnsClient.Protocol;

@@ -5,9 +5,9 @@
  * CreateIpPacket and UpdateIpPacket, and GetProcessIdByPort depends on the byte-swap helper; the
  * other helpers stand alone.
  */
-namespace Bradaza.Monitor.Common;
+namespace BRADAZA.Monitor.Common;
 
-using Bradaza.Monitor.WinAPI;
+using BRADAZA.Monitor.WinAPI;
 
 using PacketDotNet;
 

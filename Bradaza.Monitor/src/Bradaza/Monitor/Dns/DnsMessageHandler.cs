@@ -4,7 +4,7 @@
  * the read position, and the record factory reads through that same reader. Every section must
  * therefore be consumed in sequence so that the next one starts at the right byte.
  */
-namespace Bradaza.Monitor.Dns;
+namespace BRADAZA.Monitor.Dns;
 
 using DnsClient;
 using DnsClient.Protocol;

@@ -29,7 +29,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using static BRADAZA.Consts.GlobalUtilities;
-using PacketUtil = Bradaza.Monitor.Common.PacketUtil;
 using Task = System.Threading.Tasks.Task;
 
 namespace BRADAZA.Monitor.Proxy

@@ -13,7 +13,6 @@ using BRADAZA.Core.Helpers;
 using BRADAZA.Monitor.Common;
 using BRADAZA.Monitor.Database;
 using BRADAZA.Monitor.SysLogHelper;
-using Bradaza.Monitor.Common;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -199,7 +198,7 @@ namespace BRADAZA.Monitor.Proxy
             {
                 try
                 {
-                    string processPath = Bradaza.Monitor.Common.PacketUtil.GetProcessName(processId);
+                    string processPath = BRADAZA.Monitor.Common.PacketUtil.GetProcessName(processId);
                     // Paths containing WindowsApps are matched against the known Store apps by
                     // install path; any other path is read from the executable's version resource.
                     if (processPath.Contains("WindowsApps"))

@@ -1,5 +1,5 @@
-using Bradaza.Monitor.Common;
-using Bradaza.Monitor.Dns;
+using BRADAZA.Monitor.Common;
+using BRADAZA.Monitor.Dns;
 using DnsClient.Protocol;
 using NLog;
 using PacketDotNet;

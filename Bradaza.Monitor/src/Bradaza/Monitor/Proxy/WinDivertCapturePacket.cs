@@ -9,8 +9,7 @@
  * and StopCapture or Dispose ends both handles and the sender loop.
  */
 using BRADAZA.Monitor.Common;
-using Bradaza.Monitor.Common;
-using Bradaza.Monitor.Dns;
+using BRADAZA.Monitor.Dns;
 using BRADAZA.Monitor.SNI;
 using NLog;
 using PacketDotNet;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Bradaza.Monitor.ProxyStream
+namespace BRADAZA.Monitor.ProxyStream
 {
     /// <summary>
     /// A background job. JobSection identifies its section.

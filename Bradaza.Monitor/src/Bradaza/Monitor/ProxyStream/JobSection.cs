@@ -1,4 +1,4 @@
-namespace Bradaza.Monitor.ProxyStream
+namespace BRADAZA.Monitor.ProxyStream
 {
     /// <summary>
     /// The section a background job belongs to.

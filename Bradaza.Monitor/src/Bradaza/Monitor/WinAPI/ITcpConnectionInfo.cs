@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace Bradaza.Monitor.WinAPI
+namespace BRADAZA.Monitor.WinAPI
 {
     /// <summary>
     /// One TCP connection-table row: endpoints, owning process and state.

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace Bradaza.Monitor.WinAPI
+namespace BRADAZA.Monitor.WinAPI
 {
     /// <summary>
     /// P/Invoke to the IP Helper API. Each Get call returns a status code; pass a zero buffer first

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace Bradaza.Monitor.WinAPI
+namespace BRADAZA.Monitor.WinAPI
 {
     /// <summary>
     /// P/Invoke to kernel32 for reading the image path of a process by its id.

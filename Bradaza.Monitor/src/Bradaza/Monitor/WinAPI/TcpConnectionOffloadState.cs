@@ -1,4 +1,4 @@
-namespace Bradaza.Monitor.WinAPI
+namespace BRADAZA.Monitor.WinAPI
 {
     /// <summary>
     /// Offload state of a TCP connection-table row.

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace Bradaza.Monitor.WinAPI
+namespace BRADAZA.Monitor.WinAPI
 {
     /// <summary>
     /// P/Invoke to the IP Helper API for the TCP tables with owning process ids. Pass a zero buffer
