@@ -136,12 +136,12 @@ public class TrafficMonitor
     private List<SessionItem> _sessionComplete = new List<SessionItem>();
     private object _lockSessionCompleted = new object();
 
-    private readonly SemaphoreSlim _tunnelZstpLockTask = new SemaphoreSlim(1);
+    private readonly SemaphoreSlim _sessionLock = new SemaphoreSlim(1);
     private readonly Queue<PacketQueueItem> _packetQueue = new();
     private readonly SemaphoreSlim _packetSenderSemaphore = new SemaphoreSlim(0);
 
     private readonly SemaphoreSlim _packetSentEvent = new SemaphoreSlim(0);
-    private const int MAX_PACKET_LENGTH = 100;
+    private const int MAX_QUEUE_SIZE = 100;
 
     private BRADAZA.Monitor.SysLogHelper.SessionPushLog _sessionPushLog;
     private Action<int> _sessionIncreaseFnc;
@@ -172,13 +172,13 @@ public class TrafficMonitor
     {
         // Backpressure: once more than 100 packets are queued, producers wake the consumer and
         // wait up to 1 s per round for it to drain the queue.
-        while (_packetQueue.Count > MAX_PACKET_LENGTH)
+        while (_packetQueue.Count > MAX_QUEUE_SIZE)
         {
             // This tops the signal count up to one without piling up releases. It only releases
             // when the count is zero or below.
-            var brokenCount = 1 - _packetSenderSemaphore.CurrentCount;
-            if (brokenCount > 0)
-                _packetSenderSemaphore.Release(brokenCount);
+            var toRelease = 1 - _packetSenderSemaphore.CurrentCount;
+            if (toRelease > 0)
+                _packetSenderSemaphore.Release(toRelease);
 
             await _packetSentEvent.WaitAsync(1000);
         }
@@ -202,9 +202,9 @@ public class TrafficMonitor
 
             // Queue count reads outside this lock are approximate. Enqueue and signal happen
             // together so the consumer cannot miss work.
-            var brokenCount = 1 - _packetSenderSemaphore.CurrentCount;
-            if (brokenCount > 0)
-                _packetSenderSemaphore.Release(brokenCount);
+            var toRelease = 1 - _packetSenderSemaphore.CurrentCount;
+            if (toRelease > 0)
+                _packetSenderSemaphore.Release(toRelease);
         }
     }
 
@@ -258,8 +258,8 @@ public class TrafficMonitor
     /// </summary>
     public void RegisterJobSaveSession()
     {
-        var rowNumberDb = SqlProvider.GetScanSessionCurrentDay();
-        IncreaseSessionByDay(rowNumberDb, true);
+        var sessionCurrentDay = SqlProvider.GetScanSessionCurrentDay();
+        IncreaseSessionByDay(sessionCurrentDay, true);
 
         // This is not awaited. The loop runs in the background until Stop sets _disposed.
         MonitorTraficTask();
@@ -339,7 +339,7 @@ public class TrafficMonitor
     {
         try
         {
-            await _tunnelZstpLockTask.WaitAsync();
+            await _sessionLock.WaitAsync();
 
             var sessionKeyItem = new SessionKeyItem
             { DestAddress = packet.DestAddress, DestPort = packet.DestPort };
@@ -383,7 +383,7 @@ public class TrafficMonitor
         }
         finally
         {
-            _tunnelZstpLockTask.Release();
+            _sessionLock.Release();
         }
     }
 
@@ -404,7 +404,7 @@ public class TrafficMonitor
 
             // A session whose endpoint sees no further packet is closed here, taking the
             // semaphore and then the lock in the same order as WriteTraficLog.
-            _tunnelZstpLockTask.Wait();
+            _sessionLock.Wait();
             try
             {
                 lock (_lockSessionCompleted)
@@ -418,7 +418,7 @@ public class TrafficMonitor
             }
             finally
             {
-                _tunnelZstpLockTask.Release();
+                _sessionLock.Release();
             }
 
             lock (_lockSessionCompleted)

@@ -46,7 +46,7 @@ namespace BRADAZA.Monitor.Proxy
         /// <summary>
         /// Queue length above which MonitorTrafic waits for the consumer before enqueuing.
         /// </summary>
-        private const int MAX_PACKET_LENGTH = 100;
+        private const int MAX_QUEUE_SIZE = 100;
 
         /// <summary>
         /// Session count per calendar day, keyed by the date string in AppConsts.DATE_FORMAT; the
@@ -82,7 +82,7 @@ namespace BRADAZA.Monitor.Proxy
         /// Makes WriteTraficLog handle one packet at a time, so lookup, replacement and counter
         /// updates for a key never interleave.
         /// </summary>
-        private readonly SemaphoreSlim _tunnelZstpLockTask = new SemaphoreSlim(1);
+        private readonly SemaphoreSlim _sessionLock = new SemaphoreSlim(1);
 
         private readonly Queue<PacketQueueItem> _packetQueue = new Queue<PacketQueueItem>();
         /// <summary>
@@ -124,7 +124,7 @@ namespace BRADAZA.Monitor.Proxy
         {
             // While more than 100 packets are queued, the caller signals the consumer and waits up
             // to one second per round, so a busy consumer slows packet intake.
-            while (_packetQueue.Count > MAX_PACKET_LENGTH)
+            while (_packetQueue.Count > MAX_QUEUE_SIZE)
             {
                 // Brings the semaphore's count up to one: a count of zero gives a release of 1,
                 // and one or more gives none.
@@ -366,12 +366,12 @@ namespace BRADAZA.Monitor.Proxy
                         packets.Clear();
                         while (_packetQueue.Count != 0)
                         {
-                            PacketQueueItem packetQueue = _packetQueue.Peek() ?? throw new Exception("Null packet should not be in the queue.");
-                            packetQueue = _packetQueue.Dequeue();
+                            PacketQueueItem packet = _packetQueue.Peek() ?? throw new Exception("Null packet should not be in the queue.");
+                            packet = _packetQueue.Dequeue();
 
-                            if (packetQueue != null)
+                            if (packet != null)
                             {
-                                packets.Add(packetQueue);
+                                packets.Add(packet);
                             }
 
                             if (_disposed)
@@ -416,14 +416,14 @@ namespace BRADAZA.Monitor.Proxy
         {
             try
             {
-                await _tunnelZstpLockTask.WaitAsync();
-                var SessionKeyItem = new SessionKeyItem()
+                await _sessionLock.WaitAsync();
+                var sessionKeyItem = new SessionKeyItem()
                 {
                     DestAddress = packet.DestAddress,
                     DestPort = packet.DestPort
                 };
 
-                if (_sessions.TryGetValue(SessionKeyItem, out SessionItem session))
+                if (_sessions.TryGetValue(sessionKeyItem, out SessionItem session))
                 {
                     if (FastDateTime.Now - session.AccessTime >= _sessionTimeOut)
                     {
@@ -432,10 +432,10 @@ namespace BRADAZA.Monitor.Proxy
                         lock (_lockSessionCompleted)
                         {
                             _sessionComplete.Add(session);
-                            _sessions.TryRemove(SessionKeyItem, out var _);
+                            _sessions.TryRemove(sessionKeyItem, out var _);
                         }
 
-                        AddSession(SessionKeyItem, packet.SrcAddress, packet.DestAddress, packet.IsSync, packet.IsACK,
+                        AddSession(sessionKeyItem, packet.SrcAddress, packet.DestAddress, packet.IsSync, packet.IsACK,
                             packet.DestPort, packet.PackageLenght, packet.HostNameOrIP, packet.ResponseCode, packet.ProcessId);
                         return;
                     }
@@ -449,7 +449,7 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 else
                 {
-                    AddSession(SessionKeyItem, packet.SrcAddress, packet.DestAddress, packet.IsSync, packet.IsACK,
+                    AddSession(sessionKeyItem, packet.SrcAddress, packet.DestAddress, packet.IsSync, packet.IsACK,
                         packet.DestPort, packet.PackageLenght, packet.HostNameOrIP, packet.ResponseCode, packet.ProcessId);
                 }
             }
@@ -460,7 +460,7 @@ namespace BRADAZA.Monitor.Proxy
             finally
             {
                 // Released in finally, including on the early return after a session is replaced.
-                _tunnelZstpLockTask.Release();
+                _sessionLock.Release();
             }
         }
 
@@ -484,7 +484,7 @@ namespace BRADAZA.Monitor.Proxy
 
                 // A session whose endpoint sees no further packet is closed here, taking the
                 // semaphore and then the lock in the same order as WriteTraficLog.
-                _tunnelZstpLockTask.Wait();
+                _sessionLock.Wait();
                 try
                 {
                     lock (_lockSessionCompleted)
@@ -498,7 +498,7 @@ namespace BRADAZA.Monitor.Proxy
                 }
                 finally
                 {
-                    _tunnelZstpLockTask.Release();
+                    _sessionLock.Release();
                 }
 
                 lock (_lockSessionCompleted)
