@@ -152,17 +152,17 @@ internal static class PacketUtil
 		{
 			hostname = hostname.Replace("www.", string.Empty);
 		}
-		string[] array = hostname.Split(new char[1] { '.' });
+		string[] labels = hostname.Split(new char[1] { '.' });
 		// Keeps the last two labels, or the last three when the second-to-last label has at most
 		// three characters: "mail.example.co.uk" gives "*.example.co.uk", "a.b.example.com" gives
 		// "*.example.com", and "mail.abc.com" gives "*.mail.abc.com".
-		if (array.Length > 2)
+		if (labels.Length > 2)
 		{
-			if (array[array.Length - 2].Length <= 3)
+			if (labels[labels.Length - 2].Length <= 3)
 			{
-				return "*." + string.Join(".", array.Skip(Math.Max(0, array.Length - 3)));
+				return "*." + string.Join(".", labels.Skip(Math.Max(0, labels.Length - 3)));
 			}
-			return "*." + string.Join(".", array.Skip(Math.Max(0, array.Length - 2)));
+			return "*." + string.Join(".", labels.Skip(Math.Max(0, labels.Length - 2)));
 		}
 		// Names with two or fewer labels are prefixed whole: "example.com" gives "*.example.com".
 		return "*." + hostname;
@@ -212,15 +212,15 @@ internal static class PacketUtil
 		int pdwSize = 0;
 		// 2 is passed for IPv4 and 23 for everything else, matching the two row layouts read
 		// below.
-		int ipVersion = ((addressFamily == AddressFamily.InterNetwork) ? 2 : 23);
+		int tableAddressFamily = ((addressFamily == AddressFamily.InterNetwork) ? 2 : 23);
 		// The first call passes no buffer, only to learn the required size in pdwSize; a zero
 		// result here skips the lookup and returns 0.
-		if (TcpTable.GetExtendedTcpTable(IntPtr.Zero, ref pdwSize, bOrder: false, ipVersion, 5, 0u) != 0)
+		if (TcpTable.GetExtendedTcpTable(IntPtr.Zero, ref pdwSize, bOrder: false, tableAddressFamily, 5, 0u) != 0)
 		{
 			try
 			{
 				tableBuffer = Marshal.AllocHGlobal(pdwSize);
-				if (TcpTable.GetExtendedTcpTable(tableBuffer, ref pdwSize, bOrder: true, ipVersion, 5, 0u) == 0)
+				if (TcpTable.GetExtendedTcpTable(tableBuffer, ref pdwSize, bOrder: true, tableAddressFamily, 5, 0u) == 0)
 				{
 					// The table begins with a 4-byte row count, and rows follow contiguously from
 					// offset 4.

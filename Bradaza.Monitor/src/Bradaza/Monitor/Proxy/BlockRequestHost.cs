@@ -120,12 +120,12 @@ namespace BRADAZA.Monitor.Proxy
                 }
 
                 // The handler sees only the remote address and the URL host.
-                var mss = new BlockHostHttpMessageInfo()
+                var request = new BlockHostHttpMessageInfo()
                 {
                     RemoteAddress = messageInfo.RemoteAddress,
                     Host = messageInfo.Url.Host,
                 };
-                var result = _newMessageHandler(mss);
+                var result = _newMessageHandler(request);
 
                 // Whatever the handler returns, the message is rewritten as a dated HTML response
                 // with DropConnection as the next action.
@@ -145,7 +145,7 @@ namespace BRADAZA.Monitor.Proxy
                 var htmlResponse = Resource.CF_block;
                 // For a request to example.com, the template's {{blockMessage}} placeholder is
                 // replaced by example.com.
-                htmlResponse = htmlResponse.Replace("{{blockMessage}}", mss.Host);
+                htmlResponse = htmlResponse.Replace("{{blockMessage}}", request.Host);
 
                 messageInfo.Body = Encoding.UTF8.GetBytes(htmlResponse);
             }

@@ -331,10 +331,10 @@ namespace BRADAZA.Monitor.Proxy
                         var domain = PacketUtil.CorrectDomainName(qType28.QueryName);
                         if (dnsResposneMessage.Answers != null && dnsResposneMessage.Answers.Any())
                         {
-                            var resA = dnsResposneMessage.Answers.FirstOrDefault(x => x.RecordType == ResourceRecordType.AAAA);
-                            if (resA != null)
+                            var resAAAA = dnsResposneMessage.Answers.FirstOrDefault(x => x.RecordType == ResourceRecordType.AAAA);
+                            if (resAAAA != null)
                             {
-                                var address = (resA as AaaaRecord).Address; // get ip address
+                                var address = (resAAAA as AaaaRecord).Address; // get ip address
                                 if (address != null && !string.IsNullOrEmpty(domain))
                                 {
                                     TryAddDnsLookup(address, domain);
