@@ -224,13 +224,13 @@ internal static class PacketUtil
 				{
 					// The table begins with a 4-byte row count, and rows follow contiguously from
 					// offset 4.
-					int rowCount = *(int*)(void*)tableBuffer;
+					int rowCount = *(int*)tableBuffer;
 					// Row ports are stored in network byte order, so the search key is swapped to
 					// match.
 					uint networkPort = ToNetworkByteOrder((uint)localPort);
 					if (addressFamily == AddressFamily.InterNetwork)
 					{
-						TcpTable.TcpRow* row = (TcpTable.TcpRow*)(void*)(tableBuffer + 4);
+						TcpTable.TcpRow* row = (TcpTable.TcpRow*)(tableBuffer + 4);
 						for (int i = 0; i < rowCount; i++)
 						{
 							// The first row with that local port wins; no match, or a failed
@@ -244,7 +244,7 @@ internal static class PacketUtil
 					}
 					else
 					{
-						TcpTable.Tcp6Row* row6 = (TcpTable.Tcp6Row*)(void*)(tableBuffer + 4);
+						TcpTable.Tcp6Row* row6 = (TcpTable.Tcp6Row*)(tableBuffer + 4);
 						for (int j = 0; j < rowCount; j++)
 						{
 							if (row6->localPort == networkPort)

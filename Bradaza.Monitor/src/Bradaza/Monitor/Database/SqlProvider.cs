@@ -665,7 +665,7 @@ namespace BRADAZA.Monitor.Database
                                 {
                                     outRes.Add(new EventTrend
                                     {
-                                        Value = (int)dataReader.GetInt16(0),
+                                        Value = dataReader.GetInt16(0),
                                         DateTime = dataReader.GetDateTime(1)
                                     });
                                 }

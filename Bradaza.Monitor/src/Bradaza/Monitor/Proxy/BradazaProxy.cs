@@ -312,8 +312,7 @@ namespace BRADAZA.Monitor.Proxy
 
         internal ushort CheckCache(string wildcardDomainName)
         {
-            var zstpStatus = _cacheRequest.CheckZstpCache(wildcardDomainName);
-            return zstpStatus;
+            return _cacheRequest.CheckZstpCache(wildcardDomainName);
         }
 
         /// <summary>
@@ -431,7 +430,7 @@ namespace BRADAZA.Monitor.Proxy
                                 DID = UserSessionInfo.Node_UUID,
                                 Id = zstpRequestId,
                                 Host = hostName,
-                                IPVersion = (int)PacketUtil.GetIPVersion(dstAddress),
+                                IPVersion = PacketUtil.GetIPVersion(dstAddress),
                                 IPAddress = dstAddress.ToString(),
                                 Port = dstPort,
                                 Token = _authHandler.GetAccessTokenValue(),

@@ -43,7 +43,6 @@ namespace BRADAZA.Monitor.Proxy
         {
             get
             {
-                var _ = AccessTime;
                 if (FinAccessTime.HasValue)
                 {
                     return (int)(FinAccessTime.Value - StartTimeObj).TotalMilliseconds;

@@ -94,7 +94,7 @@ public class SessionKeyItem
     {
         // This casts without a type check, so comparing against a different type throws.
         var other = (SessionKeyItem)obj;
-        return Equals((object)DestAddress, (object)other.DestAddress) && Equals(DestPort, other.DestPort);
+        return Equals(DestAddress, other.DestAddress) && Equals(DestPort, other.DestPort);
     }
 
     public override int GetHashCode()

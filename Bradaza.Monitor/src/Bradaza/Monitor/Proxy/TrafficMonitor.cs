@@ -198,7 +198,7 @@ namespace BRADAZA.Monitor.Proxy
             {
                 try
                 {
-                    string processPath = BRADAZA.Monitor.Common.PacketUtil.GetProcessName(processId);
+                    string processPath = PacketUtil.GetProcessName(processId);
                     // Paths containing WindowsApps are matched against the known Store apps by
                     // install path; any other path is read from the executable's version resource.
                     if (processPath.Contains("WindowsApps"))

@@ -498,8 +498,7 @@ namespace BRADAZA.Monitor.Proxy
                 // The shared header is reused with only its direction overwritten, and every
                 // injection goes through the diverting handle.
                 _lastCaptureHeader.Flags = outbound ? WinDivertPacketFlags.Outbound : 0;
-                var data = ipPacket.Bytes;
-                _device.SendPacket(data, _lastCaptureHeader);
+                _device.SendPacket(ipPacket.Bytes, _lastCaptureHeader);
             }
             catch (Exception ex)
             {
