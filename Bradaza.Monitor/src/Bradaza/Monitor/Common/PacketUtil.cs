@@ -212,7 +212,7 @@ internal static class PacketUtil
 		int pdwSize = 0;
 		// 2 is passed for IPv4 and 23 for everything else, matching the two row layouts read
 		// below.
-		int tableAddressFamily = ((addressFamily == AddressFamily.InterNetwork) ? 2 : 23);
+		int tableAddressFamily = ((addressFamily == AddressFamily.InterNetwork) ? (int)AddressFamily.InterNetwork : (int)AddressFamily.InterNetworkV6);
 		// The first call passes no buffer, only to learn the required size in pdwSize; a zero
 		// result here skips the lookup and returns 0.
 		if (TcpTable.GetExtendedTcpTable(IntPtr.Zero, ref pdwSize, bOrder: false, tableAddressFamily, 5, 0u) != 0)

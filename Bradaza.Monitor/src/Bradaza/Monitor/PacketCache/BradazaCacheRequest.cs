@@ -5,6 +5,7 @@
  * tasks. GetGlobalList refills memory from the API and, by default, from the database.
  * CheckZstpCache answers lookups, with realtime allowances taking precedence over cached blocks.
  */
+using BRADAZA.Core.Consts;
 using BRADAZA.Core.Dtos;
 using BRADAZA.Core.HttpClientHelper.Main;
 using BRADAZA.Monitor.Database;
@@ -115,7 +116,7 @@ namespace BRADAZA.Monitor.PacketCache
                 {
                     // 204 signals a realtime allowance, 0 means no cached decision, and anything
                     // else is the stored block code.
-                    return 204;
+                    return (ushort)BradazaCode.ACL_PERMIT;
                 }
                 if (_blockWebsiteCache.TryGetValue(wildCardDomain, out var blockInfo))
                 {

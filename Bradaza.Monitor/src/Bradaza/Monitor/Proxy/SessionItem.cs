@@ -6,6 +6,7 @@
  * details are present. SessionKeyItem compares by destination address and port only, so all
  * traffic to one endpoint shares a dictionary entry.
  */
+using BRADAZA.Core.Consts;
 using BRADAZA.Core.Dtos;
 using BRADAZA.Core.Helpers;
 using BRADAZA.Monitor.Common;
@@ -121,7 +122,7 @@ namespace BRADAZA.Monitor.Proxy
                         || !string.IsNullOrEmpty(AppVersion)
                         || !string.IsNullOrEmpty(AppVendorName)
                         || !string.IsNullOrEmpty(AppIcon))
-                        && ResponseCode != 204;
+                        && ResponseCode != (int)BradazaCode.ACL_PERMIT;
             }
         }
 
