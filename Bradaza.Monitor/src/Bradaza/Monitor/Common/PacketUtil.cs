@@ -5,9 +5,9 @@
  * CreateIpPacket and UpdateIpPacket, and GetProcessIdByPort depends on the byte-swap helper; the
  * other helpers stand alone.
  */
-namespace Bradaza.Monitor.Common;
+namespace BRADAZA.Monitor.Common;
 
-using Bradaza.Monitor.WinAPI;
+using BRADAZA.Monitor.WinAPI;
 
 using PacketDotNet;
 
@@ -152,17 +152,17 @@ internal static class PacketUtil
 		{
 			hostname = hostname.Replace("www.", string.Empty);
 		}
-		string[] array = hostname.Split(new char[1] { '.' });
+		string[] labels = hostname.Split(new char[1] { '.' });
 		// Keeps the last two labels, or the last three when the second-to-last label has at most
 		// three characters: "mail.example.co.uk" gives "*.example.co.uk", "a.b.example.com" gives
 		// "*.example.com", and "mail.abc.com" gives "*.mail.abc.com".
-		if (array.Length > 2)
+		if (labels.Length > 2)
 		{
-			if (array[array.Length - 2].Length <= 3)
+			if (labels[labels.Length - 2].Length <= 3)
 			{
-				return "*." + string.Join(".", array.Skip(Math.Max(0, array.Length - 3)));
+				return "*." + string.Join(".", labels.Skip(Math.Max(0, labels.Length - 3)));
 			}
-			return "*." + string.Join(".", array.Skip(Math.Max(0, array.Length - 2)));
+			return "*." + string.Join(".", labels.Skip(Math.Max(0, labels.Length - 2)));
 		}
 		// Names with two or fewer labels are prefixed whole: "example.com" gives "*.example.com".
 		return "*." + hostname;
@@ -212,25 +212,25 @@ internal static class PacketUtil
 		int pdwSize = 0;
 		// 2 is passed for IPv4 and 23 for everything else, matching the two row layouts read
 		// below.
-		int ipVersion = ((addressFamily == AddressFamily.InterNetwork) ? 2 : 23);
+		int tableAddressFamily = ((addressFamily == AddressFamily.InterNetwork) ? (int)AddressFamily.InterNetwork : (int)AddressFamily.InterNetworkV6);
 		// The first call passes no buffer, only to learn the required size in pdwSize; a zero
 		// result here skips the lookup and returns 0.
-		if (TcpTable.GetExtendedTcpTable(IntPtr.Zero, ref pdwSize, bOrder: false, ipVersion, 5, 0u) != 0)
+		if (TcpTable.GetExtendedTcpTable(IntPtr.Zero, ref pdwSize, bOrder: false, tableAddressFamily, 5, 0u) != 0)
 		{
 			try
 			{
 				tableBuffer = Marshal.AllocHGlobal(pdwSize);
-				if (TcpTable.GetExtendedTcpTable(tableBuffer, ref pdwSize, bOrder: true, ipVersion, 5, 0u) == 0)
+				if (TcpTable.GetExtendedTcpTable(tableBuffer, ref pdwSize, bOrder: true, tableAddressFamily, 5, 0u) == 0)
 				{
 					// The table begins with a 4-byte row count, and rows follow contiguously from
 					// offset 4.
-					int rowCount = *(int*)(void*)tableBuffer;
+					int rowCount = *(int*)tableBuffer;
 					// Row ports are stored in network byte order, so the search key is swapped to
 					// match.
 					uint networkPort = ToNetworkByteOrder((uint)localPort);
 					if (addressFamily == AddressFamily.InterNetwork)
 					{
-						TcpTable.TcpRow* row = (TcpTable.TcpRow*)(void*)(tableBuffer + 4);
+						TcpTable.TcpRow* row = (TcpTable.TcpRow*)(tableBuffer + 4);
 						for (int i = 0; i < rowCount; i++)
 						{
 							// The first row with that local port wins; no match, or a failed
@@ -244,7 +244,7 @@ internal static class PacketUtil
 					}
 					else
 					{
-						TcpTable.Tcp6Row* row6 = (TcpTable.Tcp6Row*)(void*)(tableBuffer + 4);
+						TcpTable.Tcp6Row* row6 = (TcpTable.Tcp6Row*)(tableBuffer + 4);
 						for (int j = 0; j < rowCount; j++)
 						{
 							if (row6->localPort == networkPort)

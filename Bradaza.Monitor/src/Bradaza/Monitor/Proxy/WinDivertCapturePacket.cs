@@ -9,8 +9,7 @@
  * and StopCapture or Dispose ends both handles and the sender loop.
  */
 using BRADAZA.Monitor.Common;
-using Bradaza.Monitor.Common;
-using Bradaza.Monitor.Dns;
+using BRADAZA.Monitor.Dns;
 using BRADAZA.Monitor.SNI;
 using NLog;
 using PacketDotNet;
@@ -499,8 +498,7 @@ namespace BRADAZA.Monitor.Proxy
                 // The shared header is reused with only its direction overwritten, and every
                 // injection goes through the diverting handle.
                 _lastCaptureHeader.Flags = outbound ? WinDivertPacketFlags.Outbound : 0;
-                var data = ipPacket.Bytes;
-                _device.SendPacket(data, _lastCaptureHeader);
+                _device.SendPacket(ipPacket.Bytes, _lastCaptureHeader);
             }
             catch (Exception ex)
             {
